@@ -1,0 +1,29 @@
+using System;
+using System.ComponentModel;
+using GeocodeAddin.Properties;
+
+namespace GeocodeAddin.Utility
+{
+    /// <summary>
+    /// A description looked up in the add-in's resources by key, so that GetEnumDescription and
+    /// the task log show text in the user's language.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
+    public class LocalizedDescriptionAttribute : DescriptionAttribute
+    {
+        private readonly string _resourceKey;
+
+        public LocalizedDescriptionAttribute(string resourceKey)
+        {
+            _resourceKey = resourceKey;
+        }
+
+        /// <summary>
+        /// The resource text of the key, or the key itself when the resources lack it.
+        /// </summary>
+        public override string Description
+        {
+            get { return Resources.ResourceManager.GetString(_resourceKey, Resources.Culture) ?? _resourceKey; }
+        }
+    }
+}
