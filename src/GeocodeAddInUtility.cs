@@ -415,7 +415,7 @@ namespace GeocodeAddin
 
                     if (!string.IsNullOrEmpty(columnInput) && columns.Contains(columnInput))
                     {
-                        responseMapping.Municipality = columnInput;
+                        responseMapping.CountrySecondarySubdivision = columnInput;
                         found = true;
                     }
                 }

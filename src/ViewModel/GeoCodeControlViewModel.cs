@@ -943,6 +943,7 @@ namespace GeocodeAddin.ViewModel
             {
                 SelectedServiceUserId = geocodeServerInfo.UserId;
             }
+            RefreshCredits();
             var symbol = Settings.Default.DT_SYMBOL;
             var storeImage = _pro.DrawPointStyleSwatch(new System.Drawing.Size(25, 25), symbol, 96, "PNG");
             if (storeImage != null)
@@ -1088,6 +1089,7 @@ namespace GeocodeAddin.ViewModel
             {
                 SelectedServiceUserId = geocodeServerInfo.UserId;
             }
+            RefreshCredits();
         }
 
         private void ToggleMoreOptions(object obj)

@@ -1,5 +1,5 @@
-// Stand-in for the geocoding service's reference data: reads gazetteer.txt (kept beside this
-// assembly) into places, and derives the postal-code and city centres the fallbacks use.
+// Stand-in for the geocoding service's reference data: reads gazetteer.txt (copied beside this
+// assembly, into Geocode/) into places, and derives the postal-code and city centres the fallbacks use.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -117,7 +117,7 @@ namespace MapInfo.MiPro.MiGeocode
                 {
                     continue;
                 }
-                if (c == 'ß' || c == 'ẞ')
+                if (c == '\u00DF' || c == '\u1E9E')
                 {
                     builder.Append("SS");
                 }
