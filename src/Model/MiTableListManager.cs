@@ -137,6 +137,11 @@ namespace GeocodeAddin.Model
             return _tableList.FindIndex(t => t.Alias == alias);
         }
 
+        private GeoCodeTable Find(string alias)
+        {
+            return TableList.FirstOrDefault(t => t.Alias == alias);
+        }
+
         private void Pro_TableOpened(object sender, TableEventArgs e)
         {
             if (!new TableInfo(e.Alias).IsBrowsable)
@@ -153,16 +158,14 @@ namespace GeocodeAddin.Model
 
         private void Pro_TableClosed(object sender, TableEventArgs e)
         {
-            GeoCodeTable table;
+            var table = Find(e.Alias);
+            if (table == null)
+            {
+                return;
+            }
             lock (_syncLock)
             {
-                var index = IndexOf(e.Alias);
-                if (index < 0)
-                {
-                    return;
-                }
-                table = _tableList[index];
-                _tableList.RemoveAt(index);
+                _tableList.Remove(table);
             }
             TableAddRemoveEvent?.Invoke(this, new TableActionEventAgrs(TableActionType.TableRemoved, table));
         }
@@ -189,15 +192,10 @@ namespace GeocodeAddin.Model
 
         private void Pro_TableSelectionChanged(object sender, TableEventArgs e)
         {
-            GeoCodeTable table;
-            lock (_syncLock)
+            var table = Find(e.Alias);
+            if (table == null)
             {
-                var index = IndexOf(e.Alias);
-                if (index < 0)
-                {
-                    return;
-                }
-                table = _tableList[index];
+                return;
             }
             table.SelectedRowCount = e.SelectedRowCount;
             TableSelectionChangedEvent?.Invoke(this, table);

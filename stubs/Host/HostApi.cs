@@ -3,7 +3,6 @@
 // No WPF type appears here, so everything loads under Mono.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Windows.Input;
 using MapInfo.AddIns.Common;
 using MapInfo.MiPro.MiLiApiClient;
@@ -194,37 +193,17 @@ namespace MapInfo.Types.AddInBase
 namespace MapInfo.Types.AddInBase.BackgroundTasks
 {
     /// <summary>
-    /// Keeps the add-in's small background jobs so that a test can wait for them.
+    /// Keeps the add-in's small background jobs, as the host tracks them.
     /// </summary>
     public static class BackgroundTaskList
     {
-        private static readonly List<System.Threading.Tasks.Task> Tasks = new List<System.Threading.Tasks.Task>();
+        private static readonly List<System.Threading.Tasks.Task> _tasks = new List<System.Threading.Tasks.Task>();
 
         public static void Add(System.Threading.Tasks.Task task)
         {
-            lock (Tasks)
+            lock (_tasks)
             {
-                Tasks.Add(task);
-            }
-        }
-
-        /// <summary>
-        /// Waits for every task added so far. A failed task's exception stays on that task, so that
-        /// one old failure does not break every later wait.
-        /// </summary>
-        public static void WaitAll()
-        {
-            System.Threading.Tasks.Task[] tasks;
-            lock (Tasks)
-            {
-                tasks = Tasks.ToArray();
-            }
-            try
-            {
-                System.Threading.Tasks.Task.WaitAll(tasks);
-            }
-            catch (AggregateException)
-            {
+                _tasks.Add(task);
             }
         }
     }

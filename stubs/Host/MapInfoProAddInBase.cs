@@ -10,7 +10,7 @@ namespace MapInfo.Types
 {
     public abstract class MapInfoProAddInBase
     {
-        private static readonly List<KeyValuePair<string, Dictionary<string, string>>> Events = new List<KeyValuePair<string, Dictionary<string, string>>>();
+        private static readonly List<KeyValuePair<string, Dictionary<string, string>>> _events = new List<KeyValuePair<string, Dictionary<string, string>>>();
 
         public static UiContext Ui { get; } = new UiContext();
 
@@ -29,18 +29,18 @@ namespace MapInfo.Types
         {
             get
             {
-                lock (Events)
+                lock (_events)
                 {
-                    return Events.ToList();
+                    return _events.ToList();
                 }
             }
         }
 
         public static void LogEvent(string eventName, Dictionary<string, string> data)
         {
-            lock (Events)
+            lock (_events)
             {
-                Events.Add(new KeyValuePair<string, Dictionary<string, string>>(eventName, data));
+                _events.Add(new KeyValuePair<string, Dictionary<string, string>>(eventName, data));
             }
             Console.WriteLine("Event " + eventName + (data == null ? "" : ": " + string.Join(", ", data.Select(d => d.Key + " = " + d.Value))));
         }

@@ -16,8 +16,8 @@ using MapInfo.Types.MapBasic;
 namespace MapInfo.Types
 {
     /// <summary>
-    /// The stand-in host. Its extras show tests and the example what the add-in did and let them act
-    /// as the user would (select, rename, sign in or out, set preferences or a subscription).
+    /// The stand-in host. Its extras let tests and the example act as the user would (select, rename,
+    /// set preferences or a subscription) and see the help the add-in opened.
     /// </summary>
     public class MapInfoProHost : IMapInfoPro, IBackgroundTaskManager
     {
@@ -27,9 +27,6 @@ namespace MapInfo.Types
         private readonly object _sync = new object();
         private readonly HostCatalog _catalog;
         private readonly List<KeyValuePair<string, ICommand>> _commands = new List<KeyValuePair<string, ICommand>>();
-        private readonly List<object> _dockedViews = new List<object>();
-        private readonly List<string> _notes = new List<string>();
-        private readonly List<string> _browsedTables = new List<string>();
         private readonly List<KeyValuePair<Regex, Func<Match, string>>> _functions = new List<KeyValuePair<Regex, Func<Match, string>>>();
         private readonly List<KeyValuePair<Regex, Func<Match, string>>> _statements = new List<KeyValuePair<Regex, Func<Match, string>>>();
         private string _lastTableFolder;
@@ -54,12 +51,8 @@ namespace MapInfo.Types
             Statement(@"commit\s+table\s+(\S+)", m => Table(m.Groups[1].Value).Commit());
             Statement(@"rollback\s+table\s+(\S+)", m => Table(m.Groups[1].Value).Rollback());
             Statement(@"open\s+table\s+""(.+)""", m => _catalog.OpenTable(m.Groups[1].Value));
-            Statement(@"browse\s+\*\s+from\s+""(.+)""", m => Record(_browsedTables, Table(m.Groups[1].Value).Alias));
-            Statement(@"note\s+""(.*)""", m =>
-            {
-                Record(_notes, Text(m.Groups[1]));
-                Console.WriteLine("Note: " + Text(m.Groups[1]));
-            });
+            Statement(@"browse\s+\*\s+from\s+""(.+)""", m => Console.WriteLine("Browser: " + Table(m.Groups[1].Value).Alias));
+            Statement(@"note\s+""(.*)""", m => Console.WriteLine("Note: " + Text(m.Groups[1])));
             Statement(@"MetaData\s+Table\s+(\S+)\s+SetKey\s+""(.*?)""\s+To\s+""(.*)""", m => TableFile.Edit(Table(m.Groups[1].Value).FullPath, file => file.Metadata[Text(m.Groups[2])] = Text(m.Groups[3])));
             Statement(@"MetaData\s+Table\s+(\S+)\s+DropKey\s+""(.*)""", m => TableFile.Edit(Table(m.Groups[1].Value).FullPath, file => file.Metadata.Remove(Text(m.Groups[2]))));
             Statement(@"Create\s+Map\s+For\s+(\S+)\s+(CoordSys\s.+)", m => TableFile.Edit(Table(m.Groups[1].Value).FullPath, file =>
@@ -78,7 +71,18 @@ namespace MapInfo.Types
 
         public event EventHandler<TableEventArgs> TableSelectionChanged;
 
-        public event EventHandler<LiApiCredentialsEventArgs> LiApiCredentialsChanged;
+        /// <summary>
+        /// Sign-in is not rebuilt, so it never changes and this is never raised.
+        /// </summary>
+        public event EventHandler<LiApiCredentialsEventArgs> LiApiCredentialsChanged
+        {
+            add
+            {
+            }
+            remove
+            {
+            }
+        }
 
         public ICatalog Catalog => _catalog;
 
@@ -90,12 +94,6 @@ namespace MapInfo.Types
         public IBackgroundTaskManager BackgroundTasks => this;
 
         public IReadOnlyList<KeyValuePair<string, ICommand>> Commands => Copy(_commands);
-
-        public IReadOnlyList<object> DockedViews => Copy(_dockedViews);
-
-        public IReadOnlyList<string> Notes => Copy(_notes);
-
-        public IReadOnlyList<string> BrowsedTables => Copy(_browsedTables);
 
         public int? LastHelpId { get; private set; }
 
@@ -173,8 +171,7 @@ namespace MapInfo.Types
 
         public IWindowInfo DockWindow(object view, string caption)
         {
-            Record(_dockedViews, view);
-            return new DockedWindow(this, view);
+            return new DockedWindow();
         }
 
         void IBackgroundTaskManager.AddTask(TaskBase task)
@@ -195,11 +192,6 @@ namespace MapInfo.Types
         {
             Table(alias).Alias = newAlias;
             TableRenamed?.Invoke(this, new TableEventArgs(newAlias, alias));
-        }
-
-        public void RaiseLiApiCredentialsChanged(LiApiCredentialsEventArgs.LiApiEventType type)
-        {
-            LiApiCredentialsChanged?.Invoke(this, new LiApiCredentialsEventArgs(type));
         }
 
         internal void OnTableOpened(ITable table)
@@ -296,19 +288,11 @@ namespace MapInfo.Types
         }
 
         /// <summary>
-        /// A docked view; closing it undocks it and raises Closed once.
+        /// A docked view; closing it raises Closed once.
         /// </summary>
         private class DockedWindow : IWindowInfo
         {
-            private readonly MapInfoProHost _host;
-            private readonly object _view;
             private bool _closed;
-
-            public DockedWindow(MapInfoProHost host, object view)
-            {
-                _host = host;
-                _view = view;
-            }
 
             public event EventHandler Closed;
 
@@ -317,10 +301,6 @@ namespace MapInfo.Types
                 if (_closed)
                     return;
                 _closed = true;
-                lock (_host._sync)
-                {
-                    _host._dockedViews.Remove(_view);
-                }
                 Closed?.Invoke(this, EventArgs.Empty);
             }
         }

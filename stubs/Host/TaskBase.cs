@@ -111,11 +111,6 @@ namespace MapInfo.AddIns.Common
             }
         }
 
-        /// <summary>
-        /// The commands the host shows for the current status.
-        /// </summary>
-        public IEnumerable<TaskCommand> VisibleCommands => TaskCommands.Where(c => c.CommandVisibility != null && c.CommandVisibility.Contains(CurrentStatus)).ToList();
-
         public virtual void worker_DoWork(object sender, DoWorkEventArgs e)
         {
         }
