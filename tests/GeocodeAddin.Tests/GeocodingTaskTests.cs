@@ -25,15 +25,15 @@ namespace GeocodeAddin.Tests
                 Assert.Equal(TaskStatus.Completed, task.CurrentStatus);
                 Assert.Equal(2, task.Params.NumberOfRecordsGeocoded);
                 Assert.Contains(task.Messages, m => m.Message == "    " + Properties.Resources.MATCH + ": " + Properties.Resources.GeoCodeMode_First);
-                Assert.Empty(HostSession.Rows(results));
+                Assert.Empty(session.Rows(results));
                 Assert.False(session.Host.Catalog.Tables["results"].PendingEdits());
 
                 session.Host.Catalog.Tables["results"].AdoptTransactions();
                 Assert.True(session.Host.Catalog.Tables["results"].PendingEdits());
-                Assert.Empty(HostSession.Rows(results));
+                Assert.Empty(session.Rows(results));
                 session.Host.RunMapBasicCommand("commit table results", false);
 
-                var rows = HostSession.Rows(results);
+                var rows = session.Rows(results);
                 Assert.Equal(new object[] { "1600 Pennsylvania Ave NW", "350 5th Ave" }, rows.Select(r => r["OUT_Address"]));
                 Assert.Equal(new object[] { "Washington", "DC", "20500", "S", -77.0365, 38.8977 }, new[] { "OUT_City", "OUT_State", "OUT_PostalCode", "ResultCode", "Longitude", "Latitude" }.Select(c => rows[0][c]));
                 Assert.Equal("POINT -77.0365 38.8977", rows[0]["OBJ"].ToString());
@@ -52,7 +52,7 @@ namespace GeocodeAddin.Tests
                 session.AdoptAndCommit("customers");
 
                 Assert.Equal(2, task.Params.NumberOfRecordsGeocoded);
-                var rows = HostSession.Rows(customers);
+                var rows = session.Rows(customers);
                 Assert.Equal(new object[] { "S", "N", "S" }, rows.Select(r => r["ResultCode"]));
                 Assert.Equal(new object[] { -77.0365, null, -73.9857 }, rows.Select(r => r["Longitude"]));
                 Assert.Equal(new object[] { "1600 Pennsylvania Ave NW", null, "350 5th Ave" }, rows.Select(r => r["OUT_Address"]));
@@ -85,11 +85,11 @@ namespace GeocodeAddin.Tests
                 taskParams.GeoCodeMode = GeocodeModesEnum.AutomaticDonotMatch;
                 session.Start(taskParams);
                 session.AdoptAndCommit("customers");
-                Assert.Equal("N", HostSession.Rows(customers)[0]["ResultCode"]);
+                Assert.Equal("N", session.Rows(customers)[0]["ResultCode"]);
 
                 session.Start(session.TaskParams("customers", "customers"));
                 session.AdoptAndCommit("customers");
-                Assert.Equal(-75.1656, HostSession.Rows(customers)[0]["Longitude"]);
+                Assert.Equal(-75.1656, session.Rows(customers)[0]["Longitude"]);
             }
         }
 
@@ -105,7 +105,7 @@ namespace GeocodeAddin.Tests
                 session.Start(taskParams);
                 session.AdoptAndCommit("customers");
 
-                Assert.Equal("1600 PENNSYLVANIA AVE NW", HostSession.Rows(customers)[0]["OUT_Address"]);
+                Assert.Equal("1600 PENNSYLVANIA AVE NW", session.Rows(customers)[0]["OUT_Address"]);
             }
         }
 
@@ -151,7 +151,7 @@ namespace GeocodeAddin.Tests
                     session.AdoptAndCommit("customers");
                 }
 
-                var rows = HostSession.Rows(customers);
+                var rows = session.Rows(customers);
                 Assert.Equal(new object[] { "Z", "Z" }, rows.Select(r => r["ResultCode"]));
                 Assert.Equal(-77.0253, rows[0]["Longitude"]);
                 Assert.Equal(-77.0365, rows[1]["Longitude"]);
@@ -171,7 +171,7 @@ namespace GeocodeAddin.Tests
                 session.Start(taskParams);
                 session.AdoptAndCommit("customers");
 
-                Assert.Equal("1600 Pennsylvania Ave NW, Washington, DC 20500", HostSession.Rows(customers)[0]["OUT_Address"]);
+                Assert.Equal("1600 Pennsylvania Ave NW, Washington, DC 20500", session.Rows(customers)[0]["OUT_Address"]);
             }
         }
 
@@ -190,7 +190,7 @@ namespace GeocodeAddin.Tests
                 session.Start(taskParams);
                 session.AdoptAndCommit("customers");
 
-                Assert.Equal(new object[] { null, "S" }, HostSession.Rows(customers).Select(r => r["ResultCode"]));
+                Assert.Equal(new object[] { null, "S" }, session.Rows(customers).Select(r => r["ResultCode"]));
             }
         }
 
@@ -250,7 +250,7 @@ namespace GeocodeAddin.Tests
                 var expected = new[] { string.Format(Properties.Resources.GeocodingTask_Batch_Message, 2) }
                     .Concat(new[] { 1, 3, 5 }.Select(first => string.Format(Properties.Resources.GeocodingTask_BatchProcessingStart_Message, first, System.Math.Min(first + 1, 5))));
                 Assert.Equal(expected, task.Messages.Select(m => m.Message).Where(m => expected.Contains(m)));
-                Assert.Equal(new object[] { -77.0365, -73.9857, null, -73.9857, -77.0365 }, HostSession.Rows(customers).Select(r => r["Longitude"]));
+                Assert.Equal(new object[] { -77.0365, -73.9857, null, -73.9857, -77.0365 }, session.Rows(customers).Select(r => r["Longitude"]));
             }
         }
 
@@ -269,7 +269,7 @@ namespace GeocodeAddin.Tests
 
                 utility.GeocodeRecords(taskParams, taskParams.OutputTable);
 
-                Assert.Equal(new object[] { "1600 Pennsylvania Ave NW", "350 5th Ave" }, HostSession.Rows(results).Select(r => r["OUT_Address"]));
+                Assert.Equal(new object[] { "1600 Pennsylvania Ave NW", "350 5th Ave" }, session.Rows(results).Select(r => r["OUT_Address"]));
             }
         }
     }

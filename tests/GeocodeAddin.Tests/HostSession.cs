@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using GeocodeAddin.Model;
-using MapInfo.AddIns.Common;
 using MapInfo.Data;
 using MapInfo.Types;
 using Xunit;
@@ -135,19 +134,14 @@ namespace GeocodeAddin.Tests
         }
 
         /// <summary>
-        /// The rows of a table file as the data-access library reads them.
+        /// The rows of a table file, read the way the geocoding task reads its input.
         /// </summary>
-        public static List<Feature> Rows(string path)
+        public List<Feature> Rows(string path)
         {
             var table = MapInfo.Engine.Session.Current.Catalog.OpenTable(path);
-            var connection = new MIConnection();
-            var command = connection.CreateCommand();
-            connection.Open();
-            command.CommandText = "select * from \"" + table.Alias + "\"";
-            var features = command.ExecuteFeatureCollection();
-            connection.Close();
+            var features = new GeocodeAddInUtility(Host).ReadTable(table);
             table.Close();
-            return Enumerable.Range(0, features.Count).Select(i => features[i]).ToList();
+            return features.ToList();
         }
 
         public void Dispose()
