@@ -453,11 +453,11 @@ namespace GeocodeAddin
 
         public override void CancelAsync()
         {
-            // Unpauses before cancelling so a worker blocked in ProgressCallBack wakes and sees
-            // the cancel request.
-            _pauseTokenSource.IsPaused = false;
+            // Records the cancel request before unpausing, so a worker blocked in ProgressCallBack
+            // sees it as soon as it wakes.
             _cancelationToken?.Cancel();
             base.CancelAsync();
+            _pauseTokenSource.IsPaused = false;
         }
 
         public override void PauseAsync()
@@ -476,8 +476,8 @@ namespace GeocodeAddin
         {
             if (CurrentStatus == MapInfo.Types.TaskStatus.Suspended)
             {
-                _pauseTokenSource.IsPaused = false;
                 base.ResumeAsync();
+                _pauseTokenSource.IsPaused = false;
                 _messages.Add(new TaskMessage(Resources.GeocodingTask_Resume_Message, DateTime.Now, MapInfo.Types.MessageSeverity.Information));
             }
         }
