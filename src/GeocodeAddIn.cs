@@ -4,6 +4,7 @@ using GeocodeAddin.Model;
 using GeocodeAddin.Properties;
 using GeocodeAddin.View;
 using GeocodeAddin.ViewModel;
+using MapInfo.MiPro.micm;
 using MapInfo.MiPro.MiLiApiClient;
 using MapInfo.Types;
 using MapInfo.Types.AddInBase;
@@ -82,13 +83,18 @@ namespace GeocodeAddin
         }
 
         /// <summary>
-        /// Only an open panel holds credentials to drop.
+        /// The registered token is the process's, not the panel's: it is dropped even with no panel
+        /// open, so the next task asks the host for the token again.
         /// </summary>
         private void Pro_LiApiCredentialsChanged(object sender, LiApiCredentialsEventArgs e)
         {
             if (_windowInfo != null)
             {
                 InvalidateCredentials(e.EventType);
+            }
+            else
+            {
+                CredentialManager.DefaultCredentialManager.Credentials.Remove(CommerceCloudApiUris.BaseUri, "LiApiToken");
             }
         }
 

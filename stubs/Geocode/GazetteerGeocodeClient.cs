@@ -1,6 +1,6 @@
 // Stand-in for the geocoding client and the service it calls: instead of sending requests over the
 // network, it geocodes them in-process against gazetteer.txt, so every answer comes from the
-// request and that file.
+// request and that file. Like the cloud service, it serves only a signed-in caller.
 //
 // Result codes (AdditionalFields["RESULT_CODE"]):
 //   S  street match: house number and street name of a gazetteer row; that row's coordinates.
@@ -11,6 +11,9 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Net;
+using MapInfo.MiPro.micm;
+using MapInfo.MiPro.MiLiApiClient;
 
 namespace MapInfo.MiPro.MiGeocode
 {
@@ -37,11 +40,11 @@ namespace MapInfo.MiPro.MiGeocode
 
         /// <summary>
         /// Gives up to MaxCandidates responses per request (at least 1), each keyed by the request's
-        /// index in this batch; a request that matches nothing gives none. No token is needed:
-        /// sign-in is not rebuilt.
+        /// index in this batch; a request that matches nothing gives none.
         /// </summary>
         public IEnumerable<IGeocodeResponse> Geocode(ServerInfo serverInfo, IGeocodeRequest[] requests, GeocodeConstriants constraints)
         {
+            CheckSignedIn(serverInfo);
             int maxCandidates = Math.Max(constraints.MaxCandidates, 1);
             var responses = new List<IGeocodeResponse>();
             for (int i = 0; i < requests.Length; i++)
@@ -63,8 +66,26 @@ namespace MapInfo.MiPro.MiGeocode
         /// </summary>
         public IEnumerable<GeocodeCapability> GetCapabilities(ServerInfo serverInfo, out string oldServerUrl, ref Dictionary<int, bool> statusByCode)
         {
+            CheckSignedIn(serverInfo);
             oldServerUrl = null;
             return _gazetteer.Rows.Select(r => r.Country).Distinct().Select(c => new GeocodeCapability(c)).ToList();
+        }
+
+        /// <summary>
+        /// The cloud service is paid for in credits, so it refuses a caller whose "LiApiToken"
+        /// credential for its base address is missing or carries no token.
+        /// </summary>
+        private static void CheckSignedIn(ServerInfo serverInfo)
+        {
+            if (!CommerceCloudApiUris.BaseUri.IsBaseOf(new Uri(serverInfo.Url)))
+            {
+                return;
+            }
+            NetworkCredential credential = CredentialManager.DefaultCredentialManager.Credentials.GetCredential(CommerceCloudApiUris.BaseUri, "LiApiToken");
+            if (string.IsNullOrEmpty(credential?.Password))
+            {
+                throw new CommerceCloudException("The geocoding service refused the request: you are not signed in.");
+            }
         }
 
         private List<Place> Match(Query query, GeocodeConstriants constraints, out string resultCode)

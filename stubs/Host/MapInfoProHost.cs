@@ -1,6 +1,7 @@
 // Stand-in for the host application itself: the whole GIS application cannot be had, so this plays
 // its part for the add-in on the stand-in's table files: a catalog, exactly the MapBasic statements
-// and functions the add-in issues, events, a background task runner, and no sign-in or billing.
+// and functions the add-in issues, events, a background task runner, and no sign-in or billing
+// beyond a token a test sets.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -30,6 +31,7 @@ namespace MapInfo.Types
         private readonly List<KeyValuePair<Regex, Func<Match, string>>> _functions = new List<KeyValuePair<Regex, Func<Match, string>>>();
         private readonly List<KeyValuePair<Regex, Func<Match, string>>> _statements = new List<KeyValuePair<Regex, Func<Match, string>>>();
         private string _lastTableFolder;
+        private string _liApiAccessToken;
 
         /// <summary>
         /// The MapBasic texts the add-in issues, as whole-command patterns; anything else is refused.
@@ -72,17 +74,9 @@ namespace MapInfo.Types
         public event EventHandler<TableEventArgs> TableSelectionChanged;
 
         /// <summary>
-        /// Sign-in is not rebuilt, so it never changes and this is never raised.
+        /// Raised when a test signs in or out through LiApiAccessToken, as the host tells its add-ins.
         /// </summary>
-        public event EventHandler<LiApiCredentialsEventArgs> LiApiCredentialsChanged
-        {
-            add
-            {
-            }
-            remove
-            {
-            }
-        }
+        public event EventHandler<LiApiCredentialsEventArgs> LiApiCredentialsChanged;
 
         public ICatalog Catalog => _catalog;
 
@@ -96,6 +90,23 @@ namespace MapInfo.Types
         public IReadOnlyList<KeyValuePair<string, ICommand>> Commands => Copy(_commands);
 
         public int? LastHelpId { get; private set; }
+
+        /// <summary>
+        /// Sign-in is not rebuilt: there is no token unless a test's own call sets one. Setting it
+        /// signs in, clearing it signs out.
+        /// </summary>
+        public string LiApiAccessToken
+        {
+            get
+            {
+                return _liApiAccessToken;
+            }
+            set
+            {
+                _liApiAccessToken = value;
+                LiApiCredentialsChanged?.Invoke(this, new LiApiCredentialsEventArgs(value != null ? LiApiCredentialsEventArgs.LiApiEventType.SignedIn : LiApiCredentialsEventArgs.LiApiEventType.SignedOut));
+            }
+        }
 
         /// <summary>
         /// Billing is not rebuilt: null (unknown) unless a test sets one.
@@ -134,12 +145,9 @@ namespace MapInfo.Types
             return _lastTableFolder ?? Directory.GetCurrentDirectory();
         }
 
-        /// <summary>
-        /// Sign-in is not rebuilt: there is no token.
-        /// </summary>
         public string GetLiApiAccessToken(IntPtr parentWindow)
         {
-            return null;
+            return LiApiAccessToken;
         }
 
         public LiApiSubscriptionInfo GetLiApiSubscriptionInfo(IntPtr parentWindow)

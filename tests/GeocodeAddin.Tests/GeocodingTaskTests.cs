@@ -41,6 +41,28 @@ namespace GeocodeAddin.Tests
             }
         }
 
+        /// <summary>
+        /// A task run while signed in registers the token; signing out with no panel open must
+        /// drop it again.
+        /// </summary>
+        [Fact]
+        public void SignedOutTaskFailsWithTheServiceMessageAndWritesNothing()
+        {
+            using (var session = new HostSession().Load())
+            {
+                var customers = session.Open("customers", HostSession.Customers, WhiteHouse);
+                session.Open("results", HostSession.Results);
+                Assert.Equal(TaskStatus.Completed, session.Start(session.TaskParams("customers", "results")).CurrentStatus);
+                session.Host.LiApiAccessToken = null;
+
+                var task = session.Start(session.TaskParams("customers", "customers"));
+
+                Assert.Equal(TaskStatus.Failed, task.CurrentStatus);
+                Assert.Contains(task.Messages, m => m.Message.Contains("not signed in") && m.Severity == MessageSeverity.Error);
+                Assert.False(File.Exists(customers + ".txn"));
+            }
+        }
+
         [Fact]
         public void GeocodesInPlaceAndMarksUnmatchedRows()
         {

@@ -36,17 +36,22 @@ namespace GeocodeAddin.Tests
         public GeocodeAddIn AddIn { get; private set; }
 
         /// <summary>
-        /// Loads the add-in into the host, as the host does at start-up.
+        /// Loads the add-in into the host, as the host does at start-up, and signs the user in.
         /// </summary>
         public HostSession Load()
         {
             AddIn = new GeocodeAddIn();
             AddIn.Initialize(Host, "GeocodeAddin.mbx");
+            Host.LiApiAccessToken = "test-token";
             return this;
         }
 
+        /// <summary>
+        /// Signs out first, so no token stays registered for the next test.
+        /// </summary>
         public void Unload()
         {
+            Host.LiApiAccessToken = null;
             AddIn.Unload();
             AddIn = null;
         }
@@ -146,7 +151,10 @@ namespace GeocodeAddin.Tests
 
         public void Dispose()
         {
-            AddIn?.Unload();
+            if (AddIn != null)
+            {
+                Unload();
+            }
             Directory.Delete(Folder, true);
         }
     }
