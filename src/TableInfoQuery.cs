@@ -7,7 +7,7 @@ namespace GeocodeAddin
     public static class TableInfoQuery
     {
         public const int TableAlias = 1;
-        public const int TablePath = 2;
+        public const int TablePath = 19;
         public const int TableType = 3;
         public const int TableFormatValue = 4;
     }

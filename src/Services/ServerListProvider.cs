@@ -62,9 +62,9 @@ namespace GeocodeAddin.Services
                 Password = (string)server.Attribute("Password"),
                 Description = (string)server.Attribute("Description") ?? string.Empty,
                 ServiceType = (string)server.Attribute("ServiceType"),
-                ConnectTimeOut = (int?)server.Attribute("ConnectTimeOut") ?? 60,
-                SendTimeOut = (int?)server.Attribute("SendTimeOut") ?? 60,
-                ReceiveTimeOut = (int?)server.Attribute("ReceiveTimeOut") ?? 60
+                ConnectTimeOut = (int)server.Attribute("ConnectTimeOut"),
+                SendTimeOut = (int)server.Attribute("SendTimeOut"),
+                ReceiveTimeOut = (int)server.Attribute("ReceiveTimeOut")
             };
         }
     }

@@ -19,11 +19,11 @@ namespace GeocodeAddin.Utility
         }
 
         /// <summary>
-        /// The resource text of the key, or the key itself when the resources lack it.
+        /// The resource text of the key, in the user's language.
         /// </summary>
         public override string Description
         {
-            get { return Resources.ResourceManager.GetString(_resourceKey, Resources.Culture) ?? _resourceKey; }
+            get { return Resources.ResourceManager.GetString(_resourceKey, Resources.Culture); }
         }
     }
 }

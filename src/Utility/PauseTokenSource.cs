@@ -60,7 +60,7 @@ namespace GeocodeAddin.Utility
         /// </summary>
         public Task WaitWhilePausedAsync()
         {
-            return _source?.WaitWhilePausedAsync() ?? Task.FromResult(true);
+            return _source.WaitWhilePausedAsync();
         }
     }
 }

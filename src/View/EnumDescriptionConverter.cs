@@ -1,4 +1,3 @@
-// Value converter of the geocoding panel: shows an enum value by its description.
 using System;
 using System.Globalization;
 using System.Windows.Data;

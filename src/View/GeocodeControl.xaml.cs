@@ -1,4 +1,3 @@
-// Code-behind of the geocoding panel (GeocodeControl.xaml).
 namespace GeocodeAddin.View
 {
     /// <summary>

@@ -1,4 +1,3 @@
-// Code-behind of the pending-edits dialog (PendingEditsDialog.xaml).
 using System.Windows;
 
 namespace GeocodeAddin.View

@@ -88,6 +88,7 @@ namespace GeocodeAddin.ViewModel
         private const string LiApiOrSpectrumServiceType = "2"; //For Li Api and Spectrum services ,we get the XML with Service Type as 2
         private bool _isServiceLiApiOrSpectrum;
         private KeyValuePair<string, System.Windows.Media.Imaging.BitmapImage> _selectedSymbol;
+        private string _chosenProjection;
         private long _numberOfRecords;
         private bool _isCreditLow;
         private CheckEvaluated _countryCheck;
@@ -1052,11 +1053,11 @@ namespace GeocodeAddin.ViewModel
 
         private void OpenProjectionsDialog(object obj)
         {
-            OpenProjections();
+            _chosenProjection = OpenProjections();
         }
 
         /// <summary>
-        /// The chosen projection string is returned, but the dialog command discards it.
+        /// The chosen projection's CoordSys clause is returned; it is empty when no choice was made.
         /// </summary>
         private string OpenProjections()
         {
@@ -2145,12 +2146,12 @@ namespace GeocodeAddin.ViewModel
         {
             try
             {
-                // The output gets a map using the grid preference before the task is built,
-                // because the task creates and overwrites points. Failures here are ignored, and
-                // the task runs anyway.
+                // The output gets a map using the chosen projection, else the grid preference,
+                // before the task is built, because the task creates and overwrites points.
+                // Failures here are ignored, and the task runs anyway.
                 if (!SelectedOutputTable.Source.IsMappable)
                 {
-                    string gridObject = MapBasicUtility.EvalMapBasicCommand("GetPreference(4, 26)");
+                    string gridObject = string.IsNullOrEmpty(_chosenProjection) ? MapBasicUtility.EvalMapBasicCommand("GetPreference(4, 26)") : _chosenProjection;
                     if (!string.IsNullOrEmpty(gridObject))
                         MapBasicUtility.ExecuteMapBasicCommand($"Create Map For {SelectedOutputTable.Source.Alias} {gridObject}");
                 }

@@ -13,12 +13,9 @@ namespace MapInfo.MiPro.MiGeocode
     public interface IGeocodeRequest
     {
         string AddressLine1 { get; set; }
-        string AddressLine2 { get; set; }
         string Municipality { get; set; }
-        string MunicipalitySubdivision { get; set; }
         string CountrySubdivision { get; set; }
         string PostalCode { get; set; }
-        string SecondaryPostalCode { get; set; }
         string Country { get; set; }
     }
 
@@ -88,33 +85,17 @@ namespace MapInfo.MiPro.MiGeocode
     }
 
     /// <summary>
-    /// Where and how to reach the service. The in-process service needs none of it, so it only
-    /// keeps what it is given.
+    /// Where and how to reach the service. The in-process service needs only the address, which
+    /// tells the cloud service from another; the rest is not kept.
     /// </summary>
     public class ServerInfo
     {
         public ServerInfo(IntPtr windowHandle, string url, string userId, string password, int connectTimeout, int sendTimeout, int receiveTimeout, bool flag)
         {
-            WindowHandle = windowHandle;
             Url = url;
-            UserId = userId;
-            Password = password;
-            ConnectTimeout = connectTimeout;
-            SendTimeout = sendTimeout;
-            ReceiveTimeout = receiveTimeout;
-            Flag = flag;
         }
 
-        public IntPtr WindowHandle { get; private set; }
         public string Url { get; private set; }
-        public string UserId { get; private set; }
-        public string Password { get; private set; }
-        public int ConnectTimeout { get; private set; }
-        public int SendTimeout { get; private set; }
-        public int ReceiveTimeout { get; private set; }
-
-        /// <summary>The last constructor argument, kept as given; nothing here depends on it.</summary>
-        public bool Flag { get; private set; }
     }
 
     /// <summary>

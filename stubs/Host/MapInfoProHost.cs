@@ -18,7 +18,7 @@ namespace MapInfo.Types
 {
     /// <summary>
     /// The stand-in host. Its extras let tests and the example act as the user would (select, rename,
-    /// set preferences or a subscription) and see the help the add-in opened.
+    /// sign in) and see the commands the add-in gave it.
     /// </summary>
     public class MapInfoProHost : IMapInfoPro, IBackgroundTaskManager
     {
@@ -34,6 +34,15 @@ namespace MapInfo.Types
         private string _liApiAccessToken;
 
         /// <summary>
+        /// GetPreference answers by "section,item": batch size, default map projection.
+        /// </summary>
+        private readonly Dictionary<string, string> _preferences = new Dictionary<string, string>
+        {
+            { "15,21", "50" },
+            { "4,26", "CoordSys Earth Projection 1, 104" }
+        };
+
+        /// <summary>
         /// The MapBasic texts the add-in issues, as whole-command patterns; anything else is refused.
         /// </summary>
         public MapInfoProHost()
@@ -43,7 +52,7 @@ namespace MapInfo.Types
             Function(@"TableInfo\(\s*(\S+?)\s*,\s*(\d+)\s*\)", m => TableInfo(Table(m.Groups[1].Value), int.Parse(m.Groups[2].Value)));
             Function(@"NumTables\(\s*\)", m => _catalog.Count().ToString());
             Function(@"GetMetadata\$\(\s*(\S+)\s*,\s*""(.*)""\s*\)", m => Table(m.Groups[1].Value).Metadata.TryGetValue(Text(m.Groups[2]), out string value) ? value : "");
-            Function(@"GetPreference\(\s*(15\s*,\s*21|4\s*,\s*26)\s*\)", m => Preferences.TryGetValue(Regex.Replace(m.Groups[1].Value, @"\s", ""), out string value) ? value : "");
+            Function(@"GetPreference\(\s*(15\s*,\s*21|4\s*,\s*26)\s*\)", m => _preferences.TryGetValue(Regex.Replace(m.Groups[1].Value, @"\s", ""), out string value) ? value : "");
             // Dialogs are not rebuilt: each answers as if the user made no choice.
             Function(@"ChooseSymbol\("".*""\)", m => "");
             Function(@"ChooseProjection\$\(\s*""""\s*,\s*1\s*\)", m => "");
@@ -89,8 +98,6 @@ namespace MapInfo.Types
 
         public IReadOnlyList<KeyValuePair<string, ICommand>> Commands => Copy(_commands);
 
-        public int? LastHelpId { get; private set; }
-
         /// <summary>
         /// Sign-in is not rebuilt: there is no token unless a test's own call sets one. Setting it
         /// signs in, clearing it signs out.
@@ -108,20 +115,6 @@ namespace MapInfo.Types
             }
         }
 
-        /// <summary>
-        /// Billing is not rebuilt: null (unknown) unless a test sets one.
-        /// </summary>
-        public LiApiSubscriptionInfo Subscription { get; set; }
-
-        /// <summary>
-        /// GetPreference answers by "section,item": batch size, default map projection.
-        /// </summary>
-        public IDictionary<string, string> Preferences { get; } = new Dictionary<string, string>
-        {
-            { "15,21", "50" },
-            { "4,26", "CoordSys Earth Projection 1, 104" }
-        };
-
         public string EvalMapBasicCommand(string command)
         {
             return Execute(_functions, command);
@@ -132,9 +125,11 @@ namespace MapInfo.Types
             Execute(_statements, command);
         }
 
+        /// <summary>
+        /// The stand-in has no help to show.
+        /// </summary>
         public void OpenHelp(int helpId)
         {
-            LastHelpId = helpId;
         }
 
         /// <summary>
@@ -150,9 +145,12 @@ namespace MapInfo.Types
             return LiApiAccessToken;
         }
 
+        /// <summary>
+        /// Billing is not rebuilt: the subscription is unknown.
+        /// </summary>
         public LiApiSubscriptionInfo GetLiApiSubscriptionInfo(IntPtr parentWindow)
         {
-            return Subscription;
+            return null;
         }
 
         /// <summary>
@@ -268,12 +266,12 @@ namespace MapInfo.Types
             {
                 case 1:
                     return table.Alias;
-                case 2:
-                    return table.FullPath;
                 case 3:
                     return ((int)table.TableType).ToString();
                 case 4:
                     return ((int)table.DataFormat).ToString();
+                case 19:
+                    return table.FullPath;
                 default:
                     throw new NotSupportedException("The stand-in host does not answer TableInfo code " + code + ".");
             }

@@ -25,18 +25,18 @@ namespace MapInfo.AddIns.Common
         ReadWrite
     }
 
+    /// <summary>
+    /// The stand-in shows no message times, so the time is not kept.
+    /// </summary>
     public class TaskMessage
     {
         public TaskMessage(string message, DateTime time, MessageSeverity severity)
         {
             Message = message;
-            Time = time;
             Severity = severity;
         }
 
         public string Message { get; }
-
-        public DateTime Time { get; }
 
         public MessageSeverity Severity { get; }
     }

@@ -165,27 +165,32 @@ namespace GeocodeAddin.Tests
             using (var session = new HostSession().Load())
             {
                 var customers = session.Open("customers", HostSession.Customers, "Museum\t7 Unknown St\tWashington\tDC\t20560\tUSA", WhiteHouse);
-                foreach (var level in new[] { GeocodeLevelsEnum.Address, GeocodeLevelsEnum.Best, GeocodeLevelsEnum.Basic })
+                var levels = new[] { GeocodeLevelsEnum.Address, GeocodeLevelsEnum.Best, GeocodeLevelsEnum.Basic };
+                var resultCodes = new[] { new object[] { "N", "S" }, new object[] { "Z", "S" }, new object[] { "Z", "Z" } };
+                for (int i = 0; i < levels.Length; i++)
                 {
                     var taskParams = session.TaskParams("customers", "customers");
-                    taskParams.GeocodeLevel = level;
+                    taskParams.GeocodeLevel = levels[i];
                     session.Start(taskParams);
                     session.AdoptAndCommit("customers");
+                    Assert.Equal(resultCodes[i], session.Rows(customers).Select(r => r["ResultCode"]));
                 }
 
                 var rows = session.Rows(customers);
-                Assert.Equal(new object[] { "Z", "Z" }, rows.Select(r => r["ResultCode"]));
                 Assert.Equal(-77.0253, rows[0]["Longitude"]);
                 Assert.Equal(-77.0365, rows[1]["Longitude"]);
             }
         }
 
+        /// <summary>
+        /// The street is in both cities: only the single line's city may decide which.
+        /// </summary>
         [Fact]
         public void SingleLineAddressIsSentAloneAndWrittenWhole()
         {
             using (var session = new HostSession().Load())
             {
-                var customers = session.Open("customers", HostSession.Customers, "White House\t1600 Pennsylvania Ave NW, Washington, DC 20500\tBoston\tMA\t02101\tUSA");
+                var customers = session.Open("customers", HostSession.Customers, "Office\t1500 Market St, San Francisco, CA 94102\tPhiladelphia\tPA\t19102\tUSA");
                 var taskParams = session.TaskParams("customers", "customers");
                 taskParams.AddressStyle = AddressStyleOptions.Singleline;
                 taskParams.ConcatenateAddress = true;
@@ -193,7 +198,9 @@ namespace GeocodeAddin.Tests
                 session.Start(taskParams);
                 session.AdoptAndCommit("customers");
 
-                Assert.Equal("1600 Pennsylvania Ave NW, Washington, DC 20500", session.Rows(customers)[0]["OUT_Address"]);
+                var row = session.Rows(customers)[0];
+                Assert.Equal("1500 Market St, San Francisco, CA 94102", row["OUT_Address"]);
+                Assert.Equal(-122.4193, row["Longitude"]);
             }
         }
 
