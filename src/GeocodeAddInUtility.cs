@@ -642,6 +642,7 @@ namespace GeocodeAddin
             if (!string.IsNullOrEmpty(inputColName) && inputColNum >= 0)
             {
                 responseMapping.Country = inputColName;
+                bfound = true;
             }
 
             FindDefaultColumnName(OutPutPrefix, InputPrefix, out inputColName, out inputColNum, _ioFieldPreferences.OutputTableFieldPreferences.ResultCode, fields);
@@ -1179,7 +1180,6 @@ namespace GeocodeAddin
                         // A full-size array is prepared for the next batch. The final-batch branch
                         // above replaces it when fewer records remain.
                         geocodingRequests = new GeocodeRequest[batchSize];
-                        batchNumber = n + 1;
                     }
                     j++;
                 }
@@ -1191,8 +1191,9 @@ namespace GeocodeAddin
         /// <summary>
         /// Opens the input table if needed and picks the output: the input table itself in update
         /// mode or when the aliases match, otherwise the named output table. It then reads all
-        /// input rows and runs the batches. Exceptions are swallowed. Both tables are closed and
-        /// the session disposed at the end, whatever the outcome.
+        /// input rows and runs the batches. An exception is reported in the parameters' HasError and
+        /// ResultMessage. Both tables are closed and the session disposed at the end, whatever the
+        /// outcome.
         /// </summary>
         public void GeocodeRecords(GeocodingTaskParams geocodingTaskParams, ITable outputTable)
         {
@@ -1246,6 +1247,9 @@ namespace GeocodeAddin
                 command.CommandText = "Select * from \"" + mdalInputTable.Alias + "\"";
                 
                 IResultSetFeatureCollection featureCollection = command.ExecuteFeatureCollection();
+                command.Dispose();
+                connection.Close();
+                connection.Dispose();
                 // Read access ends once the rows are loaded. The collection is still used
                 // afterwards for the service calls and, in update mode, for the writes.
                 mdalInputTable.EndAccess();
@@ -1260,9 +1264,10 @@ namespace GeocodeAddin
                     mdalOutputTable?.EndAccess();
                 }
             }
-            catch (Exception )
+            catch (Exception ex)
             {
-              
+                geocodingTaskParams.HasError = true;
+                geocodingTaskParams.ResultMessage = ex.Message;
             }
             finally
             {
@@ -1542,7 +1547,7 @@ namespace GeocodeAddin
         /// <summary>
         /// Builds one new feature per accepted response and inserts them all into the output table
         /// with a single InsertFeatures call. If an exception occurs before that call, nothing from
-        /// this batch is inserted, and the message is returned in exceptionMessage.
+        /// this batch is inserted, zero is returned, and the message is returned in exceptionMessage.
         /// </summary>
         public int InsertRecords(IEnumerable<IGeocodeResponse> geocodeResponses , ref Table mdalOutputTable, GeocodingTaskParams geocodingTaskParams, int geoIndex, out string exceptionMessage)
         {
@@ -1724,7 +1729,7 @@ namespace GeocodeAddin
             catch (Exception ex)
             {
                 exceptionMessage = ex.Message;
-               
+                insertedRecordCount = 0;
             }
             return insertedRecordCount;
         }
@@ -1749,7 +1754,7 @@ namespace GeocodeAddin
 
                 foreach (var culture in CultureInfo.GetCultures(CultureTypes.SpecificCultures))
                 {
-                    var country = new RegionInfo(new CultureInfo(culture.Name, false).LCID);
+                    var country = new RegionInfo(culture.Name);
                     //  Check if ThreeLetterISO exists in the list of countries and has not been added yet
                     if ((countriesFromService.Contains(country.ThreeLetterISORegionName))
                             && (!countryInformationFromService.Any(c => c.ThreeLetterIsoRegionName == country.ThreeLetterISORegionName)))

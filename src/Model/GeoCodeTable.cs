@@ -99,8 +99,8 @@ namespace GeocodeAddin.Model
 
         public bool IsWriteSupportedOnTable()
         {
-            // Exact comparison: only Write counts, so ReadWrite returns false.
-            return MdalSupportedOperations == TableOperations.Write;
+            // Exact comparison: Write and ReadWrite count.
+            return MdalSupportedOperations == TableOperations.Write || MdalSupportedOperations == TableOperations.ReadWrite;
         }
 
         public ITable GetSelectionTable()

@@ -6,8 +6,7 @@ namespace GeocodeAddin.Model
     public static class ITableExtensions
     {
         /// <summary>
-        /// False when the capability probe fails. Otherwise true only for exactly Write, so
-        /// ReadWrite yields false.
+        /// False when the capability probe fails. Otherwise true for Write and ReadWrite.
         /// </summary>
         public static bool IsWriteSupportedOnTable(this ITable table)
         {
@@ -16,14 +15,14 @@ namespace GeocodeAddin.Model
             TableOperations tableOperations;
             if (MapInfoDataAccessLibraryHelper.GetTableOpenCapabilities(table, out tableOperations))
             {
-                writable = tableOperations == TableOperations.Write;
+                writable = tableOperations == TableOperations.Write || tableOperations == TableOperations.ReadWrite;
             }
             return writable;
         }
 
         /// <summary>
-        /// False when the probe fails. Otherwise accepts Read, ReadMemory and Write by exact value,
-        /// so ReadWrite yields false.
+        /// False when the probe fails. Otherwise accepts Read, ReadMemory, Write and ReadWrite by
+        /// exact value.
         /// </summary>
         public static bool IsReadOrWriteSupportedOnTable(this ITable table)
         {
@@ -33,7 +32,7 @@ namespace GeocodeAddin.Model
             if (MapInfoDataAccessLibraryHelper.GetTableOpenCapabilities(table, out tableOperations))
             {
                 readOrWritable = tableOperations == TableOperations.Read || tableOperations == TableOperations.ReadMemory ||
-                                 tableOperations == TableOperations.Write;
+                                 tableOperations == TableOperations.Write || tableOperations == TableOperations.ReadWrite;
             }
             return readOrWritable;
         }

@@ -89,6 +89,7 @@ namespace GeocodeAddin.ViewModel
         private bool _isServiceLiApiOrSpectrum;
         private KeyValuePair<string, System.Windows.Media.Imaging.BitmapImage> _selectedSymbol;
         private string _chosenProjection;
+        private readonly object _dataCheckLock = new object();
         private long _numberOfRecords;
         private bool _isCreditLow;
         private CheckEvaluated _countryCheck;
@@ -1562,7 +1563,7 @@ namespace GeocodeAddin.ViewModel
                 }
                 catch (Exception ex)
                 {
-                    MapBasicUtility.ExecuteMapBasicCommand(string.Format("note \"{0}\"", ex.Message));
+                    MapBasicUtility.ExecuteMapBasicCommand(string.Format("note \"{0}\"", ex.Message.Replace("\"", "\"\"")));
                 }
             }
         }
@@ -1681,13 +1682,14 @@ namespace GeocodeAddin.ViewModel
         #endregion
 
         /// <summary>
-        /// These checks run on worker threads and set bound properties from there.
+        /// These checks run on worker threads and set bound properties from there, one at a time
+        /// under _dataCheckLock, so that one check's reset cannot overwrite another's results.
         /// BackgroundTaskList keeps the tasks so they can be tracked, but their order of completion
         /// is not fixed.
         /// </summary>
         public void AsyncDataCheck()
         {
-            BackgroundTaskList.Add(Task.Run(() => { DataCheck(); }));
+            BackgroundTaskList.Add(Task.Run(() => { lock (_dataCheckLock) { DataCheck(); } }));
         }
 
         /// <summary>
@@ -1704,13 +1706,14 @@ namespace GeocodeAddin.ViewModel
             CheckInputFields();
             CheckCountry();
             CheckLatLong();
+            CheckOutputFields();
 
             return CheckOutputTable();
         }
 
         private void AsyncCheckLatLong()
         {
-            BackgroundTaskList.Add(Task.Run(() => { CheckLatLong(); }));
+            BackgroundTaskList.Add(Task.Run(() => { lock (_dataCheckLock) { CheckLatLong(); } }));
         }
 
         /// <summary>
@@ -1764,7 +1767,7 @@ namespace GeocodeAddin.ViewModel
 
         private void AsyncCheckCountry()
         {
-            BackgroundTaskList.Add(Task.Run(() => { CheckCountry(); }));
+            BackgroundTaskList.Add(Task.Run(() => { lock (_dataCheckLock) { CheckCountry(); } }));
         }
 
         /// <summary>
@@ -1809,7 +1812,7 @@ namespace GeocodeAddin.ViewModel
 
         private void AsyncCheckOutputFields()
         {
-            BackgroundTaskList.Add(Task.Run(() => { CheckOutputFields(); }));
+            BackgroundTaskList.Add(Task.Run(() => { lock (_dataCheckLock) { CheckOutputFields(); } }));
         }
 
         /// <summary>
@@ -1905,7 +1908,7 @@ namespace GeocodeAddin.ViewModel
 
         private void AsyncCheckInputFields()
         {
-            BackgroundTaskList.Add(Task.Run(() => { CheckInputFields(); }));
+            BackgroundTaskList.Add(Task.Run(() => { lock (_dataCheckLock) { CheckInputFields(); } }));
         }
 
         private void CheckInputFields()
@@ -2036,7 +2039,7 @@ namespace GeocodeAddin.ViewModel
             }
             catch (Exception exception)
             {
-                _pro.RunMapBasicCommand(String.Format("note \"{0}\"", exception.Message), true);
+                _pro.RunMapBasicCommand(String.Format("note \"{0}\"", exception.Message.Replace("\"", "\"\"")), true);
             }
         }
 
@@ -2049,7 +2052,7 @@ namespace GeocodeAddin.ViewModel
             }
             catch (Exception exception)
             {
-                _pro.RunMapBasicCommand(String.Format("note \"{0}\"", exception.Message), true);
+                _pro.RunMapBasicCommand(String.Format("note \"{0}\"", exception.Message.Replace("\"", "\"\"")), true);
             }
         }
 
@@ -2374,16 +2377,20 @@ namespace GeocodeAddin.ViewModel
                     {
                         var outputTable = OutputTableCollection.FirstOrDefault(x => x.FullPath == fileName);
                         if (outputTable != null)
+                        {
+                            activeWin32Window.Dispose();
                             return;
+                        }
                         MapBasicUtility.ExecuteMapBasicCommand($"open table \"{fileName}\"");
                     }
 
                     if (!MiTableListManager.Instance.IsTableSupportedForOutputTable(fileName, out var warning))
                     {
                         System.Windows.MessageBox.Show(warning, GeocodeAddin.Properties.Resources.Title, MessageBoxButton.OK, MessageBoxImage.Information);
+                        activeWin32Window.Dispose();
                         return;
                     }
-                    var table = OutputTableCollection.FirstOrDefault(x => x.FullPath == fileName);
+                    var table = OutputTableCollection?.FirstOrDefault(x => x.FullPath == fileName);
                     if (table != null)
                     {
                         MapBasicUtility.ExecuteMapBasicCommand($"browse * from \"{table.Alias}\"");
@@ -2400,16 +2407,20 @@ namespace GeocodeAddin.ViewModel
                     {
                         var inputTable = InputTableCollection.FirstOrDefault(x => x.FullPath == fileName);
                         if (inputTable != null)
+                        {
+                            activeWin32Window.Dispose();
                             return;
+                        }
                         MapBasicUtility.ExecuteMapBasicCommand($"open table \"{fileName}\"");
                     }
 
                     if (!MiTableListManager.Instance.IsTableSupportedForInputTable(fileName, out var warning))
                     {
                         System.Windows.MessageBox.Show(warning, GeocodeAddin.Properties.Resources.Title, MessageBoxButton.OK, MessageBoxImage.Information);
+                        activeWin32Window.Dispose();
                         return;
                     }
-                    var table = InputTableCollection.FirstOrDefault(x => x.FullPath == fileName);
+                    var table = InputTableCollection?.FirstOrDefault(x => x.FullPath == fileName);
                     if (table != null)
                     {
                         MapBasicUtility.ExecuteMapBasicCommand($"browse * from \"{table.Alias}\"");

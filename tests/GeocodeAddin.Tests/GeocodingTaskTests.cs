@@ -277,7 +277,7 @@ namespace GeocodeAddin.Tests
                 session.AdoptAndCommit("customers");
 
                 var expected = new[] { string.Format(Properties.Resources.GeocodingTask_Batch_Message, 2) }
-                    .Concat(new[] { 1, 3, 5 }.Select(first => string.Format(Properties.Resources.GeocodingTask_BatchProcessingStart_Message, first, System.Math.Min(first + 1, 5))));
+                    .Concat(new[] { 1, 2, 3 }.Select(batch => string.Format(Properties.Resources.GeocodingTask_BatchProcessingStart_Message, batch, System.Math.Min(batch * 2, 5))));
                 Assert.Equal(expected, task.Messages.Select(m => m.Message).Where(m => expected.Contains(m)));
                 Assert.Equal(new object[] { -77.0365, -73.9857, null, -73.9857, -77.0365 }, session.Rows(customers).Select(r => r["Longitude"]));
             }
@@ -299,6 +299,13 @@ namespace GeocodeAddin.Tests
                 utility.GeocodeRecords(taskParams, taskParams.OutputTable);
 
                 Assert.Equal(new object[] { "1600 Pennsylvania Ave NW", "350 5th Ave" }, session.Rows(results).Select(r => r["OUT_Address"]));
+                Assert.False(taskParams.HasError);
+
+                session.Host.LiApiAccessToken = null;
+                utility.GeocodeRecords(taskParams, taskParams.OutputTable);
+
+                Assert.True(taskParams.HasError);
+                Assert.Contains("not signed in", taskParams.ResultMessage);
             }
         }
     }
