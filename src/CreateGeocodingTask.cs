@@ -192,7 +192,7 @@ namespace GeocodeAddin
                     _geocodingTaskParams.InputTableColGeocodeRequestMapping.PostalCode = string.Empty;
                 }
                 geocodeMgr.SetInputTableColGeocodeRequestMapping(_geocodingTaskParams.InputTableColGeocodeRequestMapping);
-                geocodeMgr.SetOutputTableCoGeocodelResponseMapping(_geocodingTaskParams.OutputTableCoGeocodelResponseMapping);
+                geocodeMgr.SetOutputTableColGeocodeResponseMapping(_geocodingTaskParams.OutputTableColGeocodeResponseMapping);
                 ProgressMessage = Resources.ReadingTable;
 
                 // A null input table ends the run quietly, and the status is not set to Completed

@@ -28,7 +28,7 @@ namespace GeocodeAddin
         /// </summary>
         private bool _bAcceptFirst = true;
         private GeocodeRequest _inputTableColGeocodeRequestMapping;
-        private GeocodeResponse _outputTableCoGeocodelResponseMapping;
+        private GeocodeResponse _outputTableColGeocodeResponseMapping;
         #region Set Geocode Constraints
         private GeocodeConstriants _geocodeConstraintsMapping;
         #endregion
@@ -90,9 +90,9 @@ namespace GeocodeAddin
             _inputTableColGeocodeRequestMapping =  req;
         }
 
-        public void SetOutputTableCoGeocodelResponseMapping(GeocodeResponse res)
+        public void SetOutputTableColGeocodeResponseMapping(GeocodeResponse res)
         {
-            _outputTableCoGeocodelResponseMapping = res;
+            _outputTableColGeocodeResponseMapping = res;
         }
 
         /// <summary>
@@ -1349,7 +1349,7 @@ namespace GeocodeAddin
                                 // mapping is not the empty-field placeholder, and the feature
                                 // actually has a column with that alias. Unmapped fields are left
                                 // untouched.
-                                if (_outputTableCoGeocodelResponseMapping.AddressLine1 != null && _outputTableCoGeocodelResponseMapping.AddressLine1 != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableCoGeocodelResponseMapping.AddressLine1))
+                                if (_outputTableColGeocodeResponseMapping.AddressLine1 != null && _outputTableColGeocodeResponseMapping.AddressLine1 != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableColGeocodeResponseMapping.AddressLine1))
                                 {
                                     // In concatenate mode, the street part and the location part
                                     // are joined with ", ". If only one part is returned, it is
@@ -1371,87 +1371,87 @@ namespace GeocodeAddin
                                                 formattedAddress += ", ";
                                             formattedAddress += geocodeResponse.AdditionalFields["formattedLocationAddress"];
                                         }
-                                        currentFN[_outputTableCoGeocodelResponseMapping.AddressLine1] = formattedAddress;
+                                        currentFN[_outputTableColGeocodeResponseMapping.AddressLine1] = formattedAddress;
                                     }
                                     else
                                     {
-                                        currentFN[_outputTableCoGeocodelResponseMapping.AddressLine1] = geocodeResponse.AddressLine1;
+                                        currentFN[_outputTableColGeocodeResponseMapping.AddressLine1] = geocodeResponse.AddressLine1;
                                     }
                                 }
 
                                 DPoint p = ctCoordSysTran.CoordSys2ToCoordSys1(new DPoint(geocodeResponse.X, geocodeResponse.Y));
 
-                                if (_outputTableCoGeocodelResponseMapping.AddressLine2 != null && _outputTableCoGeocodelResponseMapping.AddressLine2 != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableCoGeocodelResponseMapping.AddressLine2))
+                                if (_outputTableColGeocodeResponseMapping.AddressLine2 != null && _outputTableColGeocodeResponseMapping.AddressLine2 != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableColGeocodeResponseMapping.AddressLine2))
                                 {
-                                    currentFN[_outputTableCoGeocodelResponseMapping.AddressLine2] = geocodeResponse.AddressLine2;
+                                    currentFN[_outputTableColGeocodeResponseMapping.AddressLine2] = geocodeResponse.AddressLine2;
                                 }
 
-                                if (_outputTableCoGeocodelResponseMapping.FormattedAddress != null && _outputTableCoGeocodelResponseMapping.FormattedAddress != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableCoGeocodelResponseMapping.FormattedAddress))
+                                if (_outputTableColGeocodeResponseMapping.FormattedAddress != null && _outputTableColGeocodeResponseMapping.FormattedAddress != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableColGeocodeResponseMapping.FormattedAddress))
                                 {
-                                    currentFN[_outputTableCoGeocodelResponseMapping.FormattedAddress] = geocodeResponse.FormattedAddress;
+                                    currentFN[_outputTableColGeocodeResponseMapping.FormattedAddress] = geocodeResponse.FormattedAddress;
                                 }
 
-                                if (_outputTableCoGeocodelResponseMapping.Longitude != null && _outputTableCoGeocodelResponseMapping.Longitude != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableCoGeocodelResponseMapping.Longitude))
+                                if (_outputTableColGeocodeResponseMapping.Longitude != null && _outputTableColGeocodeResponseMapping.Longitude != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableColGeocodeResponseMapping.Longitude))
                                 {
-                                    currentFN[_outputTableCoGeocodelResponseMapping.Longitude] = p.x;
+                                    currentFN[_outputTableColGeocodeResponseMapping.Longitude] = p.x;
                                 }
 
-                                if (_outputTableCoGeocodelResponseMapping.Latitude != null && _outputTableCoGeocodelResponseMapping.Latitude != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableCoGeocodelResponseMapping.Latitude))
+                                if (_outputTableColGeocodeResponseMapping.Latitude != null && _outputTableColGeocodeResponseMapping.Latitude != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableColGeocodeResponseMapping.Latitude))
                                 {
-                                    currentFN[_outputTableCoGeocodelResponseMapping.Latitude] = p.y;
+                                    currentFN[_outputTableColGeocodeResponseMapping.Latitude] = p.y;
                                 }
 
-                                if (_outputTableCoGeocodelResponseMapping.Municipality != null && _outputTableCoGeocodelResponseMapping.Municipality != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableCoGeocodelResponseMapping.Municipality))
+                                if (_outputTableColGeocodeResponseMapping.Municipality != null && _outputTableColGeocodeResponseMapping.Municipality != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableColGeocodeResponseMapping.Municipality))
                                 {
-                                    currentFN[_outputTableCoGeocodelResponseMapping.Municipality] = geocodeResponse.Municipality;
+                                    currentFN[_outputTableColGeocodeResponseMapping.Municipality] = geocodeResponse.Municipality;
                                 }
 
-                                if (_outputTableCoGeocodelResponseMapping.CountrySubdivision != null && _outputTableCoGeocodelResponseMapping.CountrySubdivision != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableCoGeocodelResponseMapping.CountrySubdivision))
+                                if (_outputTableColGeocodeResponseMapping.CountrySubdivision != null && _outputTableColGeocodeResponseMapping.CountrySubdivision != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableColGeocodeResponseMapping.CountrySubdivision))
                                 {
-                                    currentFN[_outputTableCoGeocodelResponseMapping.CountrySubdivision] = geocodeResponse.CountrySubdivision;
+                                    currentFN[_outputTableColGeocodeResponseMapping.CountrySubdivision] = geocodeResponse.CountrySubdivision;
                                 }
 
-                                if (_outputTableCoGeocodelResponseMapping.PostalCode != null && _outputTableCoGeocodelResponseMapping.PostalCode != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableCoGeocodelResponseMapping.PostalCode))
+                                if (_outputTableColGeocodeResponseMapping.PostalCode != null && _outputTableColGeocodeResponseMapping.PostalCode != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableColGeocodeResponseMapping.PostalCode))
                                 {
-                                    currentFN[_outputTableCoGeocodelResponseMapping.PostalCode] = geocodeResponse.PostalCode;
+                                    currentFN[_outputTableColGeocodeResponseMapping.PostalCode] = geocodeResponse.PostalCode;
                                 }
 
-                                if (_outputTableCoGeocodelResponseMapping.CountrySecondarySubdivision != null && _outputTableCoGeocodelResponseMapping.CountrySecondarySubdivision != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableCoGeocodelResponseMapping.CountrySecondarySubdivision))
+                                if (_outputTableColGeocodeResponseMapping.CountrySecondarySubdivision != null && _outputTableColGeocodeResponseMapping.CountrySecondarySubdivision != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableColGeocodeResponseMapping.CountrySecondarySubdivision))
                                 {
-                                    currentFN[_outputTableCoGeocodelResponseMapping.CountrySecondarySubdivision] = geocodeResponse.CountrySecondarySubdivision;
+                                    currentFN[_outputTableColGeocodeResponseMapping.CountrySecondarySubdivision] = geocodeResponse.CountrySecondarySubdivision;
                                 }
 
-                                if (_outputTableCoGeocodelResponseMapping.SecondaryPostalCode != null && _outputTableCoGeocodelResponseMapping.SecondaryPostalCode != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableCoGeocodelResponseMapping.SecondaryPostalCode))
+                                if (_outputTableColGeocodeResponseMapping.SecondaryPostalCode != null && _outputTableColGeocodeResponseMapping.SecondaryPostalCode != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableColGeocodeResponseMapping.SecondaryPostalCode))
                                 {
-                                    currentFN[_outputTableCoGeocodelResponseMapping.SecondaryPostalCode] = geocodeResponse.SecondaryPostalCode;
+                                    currentFN[_outputTableColGeocodeResponseMapping.SecondaryPostalCode] = geocodeResponse.SecondaryPostalCode;
                                 }
 
-                                if (_outputTableCoGeocodelResponseMapping.PlaceName != null && _outputTableCoGeocodelResponseMapping.PlaceName != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableCoGeocodelResponseMapping.PlaceName))
+                                if (_outputTableColGeocodeResponseMapping.PlaceName != null && _outputTableColGeocodeResponseMapping.PlaceName != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableColGeocodeResponseMapping.PlaceName))
                                 {
-                                    currentFN[_outputTableCoGeocodelResponseMapping.PlaceName] = geocodeResponse.PlaceName;
+                                    currentFN[_outputTableColGeocodeResponseMapping.PlaceName] = geocodeResponse.PlaceName;
                                 }
 
-                                if (_outputTableCoGeocodelResponseMapping.MunicipalitySubdivision != null && _outputTableCoGeocodelResponseMapping.MunicipalitySubdivision != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableCoGeocodelResponseMapping.MunicipalitySubdivision))
+                                if (_outputTableColGeocodeResponseMapping.MunicipalitySubdivision != null && _outputTableColGeocodeResponseMapping.MunicipalitySubdivision != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableColGeocodeResponseMapping.MunicipalitySubdivision))
                                 {
-                                    currentFN[_outputTableCoGeocodelResponseMapping.MunicipalitySubdivision] = geocodeResponse.MunicipalitySubdivision;
+                                    currentFN[_outputTableColGeocodeResponseMapping.MunicipalitySubdivision] = geocodeResponse.MunicipalitySubdivision;
                                 }
 
-                                if (_outputTableCoGeocodelResponseMapping.Country != null && _outputTableCoGeocodelResponseMapping.Country != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableCoGeocodelResponseMapping.Country))
+                                if (_outputTableColGeocodeResponseMapping.Country != null && _outputTableColGeocodeResponseMapping.Country != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableColGeocodeResponseMapping.Country))
                                 {
-                                    currentFN[_outputTableCoGeocodelResponseMapping.Country] = geocodeResponse.Country;
+                                    currentFN[_outputTableColGeocodeResponseMapping.Country] = geocodeResponse.Country;
                                 }
 
-                                if (_outputTableCoGeocodelResponseMapping.ResultCode != null && _outputTableCoGeocodelResponseMapping.ResultCode != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableCoGeocodelResponseMapping.ResultCode))
+                                if (_outputTableColGeocodeResponseMapping.ResultCode != null && _outputTableColGeocodeResponseMapping.ResultCode != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableColGeocodeResponseMapping.ResultCode))
                                 {
                                     // MM_RESULT_CODE takes precedence over RESULT_CODE. If neither
                                     // key is present, the result code column keeps its old value.
                                     if (geocodeResponse.AdditionalFields.ContainsKey("MM_RESULT_CODE"))
                                     {
-                                        currentFN[_outputTableCoGeocodelResponseMapping.ResultCode] = geocodeResponse.AdditionalFields["MM_RESULT_CODE"];
+                                        currentFN[_outputTableColGeocodeResponseMapping.ResultCode] = geocodeResponse.AdditionalFields["MM_RESULT_CODE"];
                                     }
                                     else if (geocodeResponse.AdditionalFields.ContainsKey("RESULT_CODE"))
                                     {
-                                        currentFN[_outputTableCoGeocodelResponseMapping.ResultCode] = geocodeResponse.AdditionalFields["RESULT_CODE"];
+                                        currentFN[_outputTableColGeocodeResponseMapping.ResultCode] = geocodeResponse.AdditionalFields["RESULT_CODE"];
                                     }
                                 }
 
@@ -1506,10 +1506,10 @@ namespace GeocodeAddin
                                 // Features without an accepted response are not written here.
                                 currentFN.Update(true);
                             }
-                            else if (_outputTableCoGeocodelResponseMapping.ResultCode != null && _outputTableCoGeocodelResponseMapping.ResultCode != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableCoGeocodelResponseMapping.ResultCode))
+                            else if (_outputTableColGeocodeResponseMapping.ResultCode != null && _outputTableColGeocodeResponseMapping.ResultCode != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableColGeocodeResponseMapping.ResultCode))
                             {
                                 // No results found
-                                currentFN[_outputTableCoGeocodelResponseMapping.ResultCode] = "N";
+                                currentFN[_outputTableColGeocodeResponseMapping.ResultCode] = "N";
                                 currentFN.Update(true);
                             }
                         }
@@ -1590,7 +1590,7 @@ namespace GeocodeAddin
                         if (currentFN != null)
                         {
 
-                            if (_outputTableCoGeocodelResponseMapping.AddressLine1 != null && _outputTableCoGeocodelResponseMapping.AddressLine1 != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableCoGeocodelResponseMapping.AddressLine1))
+                            if (_outputTableColGeocodeResponseMapping.AddressLine1 != null && _outputTableColGeocodeResponseMapping.AddressLine1 != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableColGeocodeResponseMapping.AddressLine1))
                             {
                                 if (geocodingTaskParams.ConcatenateAddress)
                                 {
@@ -1608,11 +1608,11 @@ namespace GeocodeAddin
                                             formattedAddress += ", ";
                                         formattedAddress += geocodeResponse.AdditionalFields["formattedLocationAddress"];
                                     }
-                                    currentFN[_outputTableCoGeocodelResponseMapping.AddressLine1] = formattedAddress;
+                                    currentFN[_outputTableColGeocodeResponseMapping.AddressLine1] = formattedAddress;
                                 }
                                 else
                                 {
-                                    currentFN[_outputTableCoGeocodelResponseMapping.AddressLine1] = geocodeResponse.AddressLine1;
+                                    currentFN[_outputTableColGeocodeResponseMapping.AddressLine1] = geocodeResponse.AddressLine1;
                                 }
                             }
 
@@ -1620,74 +1620,74 @@ namespace GeocodeAddin
 
                             DPoint p = ctCoordSysTran.CoordSys2ToCoordSys1(new DPoint(geocodeResponse.X, geocodeResponse.Y));
 
-                            if (_outputTableCoGeocodelResponseMapping.AddressLine2 != null && _outputTableCoGeocodelResponseMapping.AddressLine2 != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableCoGeocodelResponseMapping.AddressLine2))
+                            if (_outputTableColGeocodeResponseMapping.AddressLine2 != null && _outputTableColGeocodeResponseMapping.AddressLine2 != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableColGeocodeResponseMapping.AddressLine2))
                             {
-                                currentFN[_outputTableCoGeocodelResponseMapping.AddressLine2] = geocodeResponse.AddressLine2;
+                                currentFN[_outputTableColGeocodeResponseMapping.AddressLine2] = geocodeResponse.AddressLine2;
                             }
 
-                            if (_outputTableCoGeocodelResponseMapping.FormattedAddress != null && _outputTableCoGeocodelResponseMapping.FormattedAddress != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableCoGeocodelResponseMapping.FormattedAddress))
+                            if (_outputTableColGeocodeResponseMapping.FormattedAddress != null && _outputTableColGeocodeResponseMapping.FormattedAddress != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableColGeocodeResponseMapping.FormattedAddress))
                             {
-                                currentFN[_outputTableCoGeocodelResponseMapping.FormattedAddress] = geocodeResponse.FormattedAddress;
+                                currentFN[_outputTableColGeocodeResponseMapping.FormattedAddress] = geocodeResponse.FormattedAddress;
                             }
-                            if (_outputTableCoGeocodelResponseMapping.Longitude != null && _outputTableCoGeocodelResponseMapping.Longitude != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableCoGeocodelResponseMapping.Longitude))
+                            if (_outputTableColGeocodeResponseMapping.Longitude != null && _outputTableColGeocodeResponseMapping.Longitude != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableColGeocodeResponseMapping.Longitude))
                             {
-                                currentFN[_outputTableCoGeocodelResponseMapping.Longitude] = p.x;
-                            }
-
-                            if (_outputTableCoGeocodelResponseMapping.Latitude != null && _outputTableCoGeocodelResponseMapping.Latitude != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableCoGeocodelResponseMapping.Latitude))
-                            {
-                                currentFN[_outputTableCoGeocodelResponseMapping.Latitude] = p.y;
+                                currentFN[_outputTableColGeocodeResponseMapping.Longitude] = p.x;
                             }
 
-                            if (_outputTableCoGeocodelResponseMapping.Municipality != null && _outputTableCoGeocodelResponseMapping.Municipality != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableCoGeocodelResponseMapping.Municipality))
+                            if (_outputTableColGeocodeResponseMapping.Latitude != null && _outputTableColGeocodeResponseMapping.Latitude != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableColGeocodeResponseMapping.Latitude))
                             {
-                                currentFN[_outputTableCoGeocodelResponseMapping.Municipality] = geocodeResponse.Municipality;
+                                currentFN[_outputTableColGeocodeResponseMapping.Latitude] = p.y;
                             }
 
-                            if (_outputTableCoGeocodelResponseMapping.CountrySubdivision != null && _outputTableCoGeocodelResponseMapping.CountrySubdivision != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableCoGeocodelResponseMapping.CountrySubdivision))
+                            if (_outputTableColGeocodeResponseMapping.Municipality != null && _outputTableColGeocodeResponseMapping.Municipality != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableColGeocodeResponseMapping.Municipality))
                             {
-                                currentFN[_outputTableCoGeocodelResponseMapping.CountrySubdivision] = geocodeResponse.CountrySubdivision;
+                                currentFN[_outputTableColGeocodeResponseMapping.Municipality] = geocodeResponse.Municipality;
                             }
 
-                            if (_outputTableCoGeocodelResponseMapping.PostalCode != null && _outputTableCoGeocodelResponseMapping.PostalCode != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableCoGeocodelResponseMapping.PostalCode))
+                            if (_outputTableColGeocodeResponseMapping.CountrySubdivision != null && _outputTableColGeocodeResponseMapping.CountrySubdivision != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableColGeocodeResponseMapping.CountrySubdivision))
                             {
-                                currentFN[_outputTableCoGeocodelResponseMapping.PostalCode] = geocodeResponse.PostalCode;
+                                currentFN[_outputTableColGeocodeResponseMapping.CountrySubdivision] = geocodeResponse.CountrySubdivision;
                             }
 
-                            if (_outputTableCoGeocodelResponseMapping.CountrySecondarySubdivision != null && _outputTableCoGeocodelResponseMapping.CountrySecondarySubdivision != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableCoGeocodelResponseMapping.CountrySecondarySubdivision))
+                            if (_outputTableColGeocodeResponseMapping.PostalCode != null && _outputTableColGeocodeResponseMapping.PostalCode != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableColGeocodeResponseMapping.PostalCode))
                             {
-                                currentFN[_outputTableCoGeocodelResponseMapping.CountrySecondarySubdivision] = geocodeResponse.CountrySecondarySubdivision;
+                                currentFN[_outputTableColGeocodeResponseMapping.PostalCode] = geocodeResponse.PostalCode;
                             }
 
-                            if (_outputTableCoGeocodelResponseMapping.SecondaryPostalCode != null && _outputTableCoGeocodelResponseMapping.SecondaryPostalCode != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableCoGeocodelResponseMapping.SecondaryPostalCode))
+                            if (_outputTableColGeocodeResponseMapping.CountrySecondarySubdivision != null && _outputTableColGeocodeResponseMapping.CountrySecondarySubdivision != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableColGeocodeResponseMapping.CountrySecondarySubdivision))
                             {
-                                currentFN[_outputTableCoGeocodelResponseMapping.SecondaryPostalCode] = geocodeResponse.SecondaryPostalCode;
+                                currentFN[_outputTableColGeocodeResponseMapping.CountrySecondarySubdivision] = geocodeResponse.CountrySecondarySubdivision;
                             }
 
-                            if (_outputTableCoGeocodelResponseMapping.PlaceName != null && _outputTableCoGeocodelResponseMapping.PlaceName != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableCoGeocodelResponseMapping.PlaceName))
+                            if (_outputTableColGeocodeResponseMapping.SecondaryPostalCode != null && _outputTableColGeocodeResponseMapping.SecondaryPostalCode != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableColGeocodeResponseMapping.SecondaryPostalCode))
                             {
-                                currentFN[_outputTableCoGeocodelResponseMapping.PlaceName] = geocodeResponse.PlaceName;
+                                currentFN[_outputTableColGeocodeResponseMapping.SecondaryPostalCode] = geocodeResponse.SecondaryPostalCode;
                             }
 
-                            if (_outputTableCoGeocodelResponseMapping.MunicipalitySubdivision != null && _outputTableCoGeocodelResponseMapping.MunicipalitySubdivision != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableCoGeocodelResponseMapping.MunicipalitySubdivision))
+                            if (_outputTableColGeocodeResponseMapping.PlaceName != null && _outputTableColGeocodeResponseMapping.PlaceName != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableColGeocodeResponseMapping.PlaceName))
                             {
-                                currentFN[_outputTableCoGeocodelResponseMapping.MunicipalitySubdivision] = geocodeResponse.MunicipalitySubdivision;
+                                currentFN[_outputTableColGeocodeResponseMapping.PlaceName] = geocodeResponse.PlaceName;
                             }
 
-                            if (_outputTableCoGeocodelResponseMapping.Country != null && _outputTableCoGeocodelResponseMapping.Country != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableCoGeocodelResponseMapping.Country))
+                            if (_outputTableColGeocodeResponseMapping.MunicipalitySubdivision != null && _outputTableColGeocodeResponseMapping.MunicipalitySubdivision != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableColGeocodeResponseMapping.MunicipalitySubdivision))
                             {
-                                currentFN[_outputTableCoGeocodelResponseMapping.Country] = geocodeResponse.Country;
+                                currentFN[_outputTableColGeocodeResponseMapping.MunicipalitySubdivision] = geocodeResponse.MunicipalitySubdivision;
                             }
 
-                            if (_outputTableCoGeocodelResponseMapping.ResultCode != null && _outputTableCoGeocodelResponseMapping.ResultCode != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableCoGeocodelResponseMapping.ResultCode))
+                            if (_outputTableColGeocodeResponseMapping.Country != null && _outputTableColGeocodeResponseMapping.Country != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableColGeocodeResponseMapping.Country))
+                            {
+                                currentFN[_outputTableColGeocodeResponseMapping.Country] = geocodeResponse.Country;
+                            }
+
+                            if (_outputTableColGeocodeResponseMapping.ResultCode != null && _outputTableColGeocodeResponseMapping.ResultCode != Properties.Resources.EmptyField_Text && ContainsColumn(currentFN, _outputTableColGeocodeResponseMapping.ResultCode))
                             {
                                 if (geocodeResponse.AdditionalFields.ContainsKey("MM_RESULT_CODE"))
                                 {
-                                    currentFN[_outputTableCoGeocodelResponseMapping.ResultCode] = geocodeResponse.AdditionalFields["MM_RESULT_CODE"];
+                                    currentFN[_outputTableColGeocodeResponseMapping.ResultCode] = geocodeResponse.AdditionalFields["MM_RESULT_CODE"];
                                 }
                                 else if (geocodeResponse.AdditionalFields.ContainsKey("RESULT_CODE"))
                                 {
-                                    currentFN[_outputTableCoGeocodelResponseMapping.ResultCode] = geocodeResponse.AdditionalFields["RESULT_CODE"];
+                                    currentFN[_outputTableColGeocodeResponseMapping.ResultCode] = geocodeResponse.AdditionalFields["RESULT_CODE"];
                                 }
                             }
 

@@ -35,7 +35,7 @@ namespace GeocodeAddin.Model
         public Tuple<string[], int[]> QueryTableInfo { get; set; }
 
         public GeocodeRequest InputTableColGeocodeRequestMapping { get; set; }
-        public GeocodeResponse OutputTableCoGeocodelResponseMapping { get; set; }
+        public GeocodeResponse OutputTableColGeocodeResponseMapping { get; set; }
         public GeocodeModesEnum GeoCodeMode { get; set; }
         public GeocodeLevelsEnum GeocodeLevel { get; set; }
         public MatchModes MatchMode { get; set; }

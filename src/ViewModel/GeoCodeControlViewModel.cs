@@ -43,7 +43,7 @@ namespace GeocodeAddin.ViewModel
         private string _preferredGeoCodeServer = string.Empty;
         private bool _showRecordsToGeocode = true;
         private GeocodeRequest _inputTableColGeocodeRequestMapping;
-        private GeocodeResponse _outputTableCoGeocodelResponseMapping;
+        private GeocodeResponse _outputTableColGeocodeResponseMapping;
         private bool _isAdvancedOptionsVisible;
         private bool _isGeoCodeOptionsVisible;
         private GeocodeAddin.Model.GeoCodeTable _selectedInputTable;
@@ -681,15 +681,15 @@ namespace GeocodeAddin.ViewModel
                 OnPropertyChanged(nameof(SaveOutputTableMetadata));
             }
         }
-        public GeocodeResponse OutputTableCoGeocodelResponseMapping
+        public GeocodeResponse OutputTableColGeocodeResponseMapping
         {
-            get => _outputTableCoGeocodelResponseMapping;
+            get => _outputTableColGeocodeResponseMapping;
             set
             {
-                if (value != _outputTableCoGeocodelResponseMapping)
+                if (value != _outputTableColGeocodeResponseMapping)
                 {
-                    _outputTableCoGeocodelResponseMapping = value;
-                    OnPropertyChanged(nameof(OutputTableCoGeocodelResponseMapping));
+                    _outputTableColGeocodeResponseMapping = value;
+                    OnPropertyChanged(nameof(OutputTableColGeocodeResponseMapping));
                 }
             }
         }
@@ -1374,12 +1374,12 @@ namespace GeocodeAddin.ViewModel
             if (SaveOutputTableMetadata)
             {
                 var tableColCol = SelectedOutputTable.Source.Columns.Select(item => new KeyValuePair<string, int>(item.Name, item.Num)).ToList();
-                if (!string.IsNullOrEmpty(OutputTableCoGeocodelResponseMapping.AddressLine1) && OutputTableCoGeocodelResponseMapping.AddressLine1 != Resources.EmptyField_Text)
+                if (!string.IsNullOrEmpty(OutputTableColGeocodeResponseMapping.AddressLine1) && OutputTableColGeocodeResponseMapping.AddressLine1 != Resources.EmptyField_Text)
                 {
-                    var item = tableColCol.FirstOrDefault(x => x.Key.ToLower() == OutputTableCoGeocodelResponseMapping.AddressLine1.ToLower());
+                    var item = tableColCol.FirstOrDefault(x => x.Key.ToLower() == OutputTableColGeocodeResponseMapping.AddressLine1.ToLower());
                     if (item.Key != null)
                     {
-                        var value = OutputTableCoGeocodelResponseMapping.AddressLine1 + " " + item.Value;
+                        var value = OutputTableColGeocodeResponseMapping.AddressLine1 + " " + item.Value;
                         MapBasicUtility.ExecuteMapBasicCommand(string.Format(metaDataCommand, SelectedOutputTable.Alias, Resources.STR_GEOCODE_METADATA_COLUMNS_OUTPUT_STREET, value));
                     }
                 }
@@ -1387,12 +1387,12 @@ namespace GeocodeAddin.ViewModel
                 {
                     RemoveMetadata(SelectedOutputTable.Alias, Resources.STR_GEOCODE_METADATA_COLUMNS_OUTPUT_STREET);
                 }
-                if (!string.IsNullOrEmpty(OutputTableCoGeocodelResponseMapping.AddressLine2) && OutputTableCoGeocodelResponseMapping.AddressLine2 != Resources.EmptyField_Text)
+                if (!string.IsNullOrEmpty(OutputTableColGeocodeResponseMapping.AddressLine2) && OutputTableColGeocodeResponseMapping.AddressLine2 != Resources.EmptyField_Text)
                 {
-                    var item = tableColCol.FirstOrDefault(x => x.Key.ToLower() == OutputTableCoGeocodelResponseMapping.AddressLine2.ToLower());
+                    var item = tableColCol.FirstOrDefault(x => x.Key.ToLower() == OutputTableColGeocodeResponseMapping.AddressLine2.ToLower());
                     if (item.Key != null)
                     {
-                        var value = OutputTableCoGeocodelResponseMapping.AddressLine2 + " " + item.Value;
+                        var value = OutputTableColGeocodeResponseMapping.AddressLine2 + " " + item.Value;
                         MapBasicUtility.ExecuteMapBasicCommand(string.Format(metaDataCommand, SelectedOutputTable.Alias, Resources.STR_GEOCODE_METADATA_COLUMNS_OUTPUT_STREET2, value));
                     }
                 }
@@ -1400,12 +1400,12 @@ namespace GeocodeAddin.ViewModel
                 {
                     RemoveMetadata(SelectedOutputTable.Alias, Resources.STR_GEOCODE_METADATA_COLUMNS_OUTPUT_STREET2);
                 }
-                if (!string.IsNullOrEmpty(OutputTableCoGeocodelResponseMapping.Municipality) && OutputTableCoGeocodelResponseMapping.Municipality != Resources.EmptyField_Text)
+                if (!string.IsNullOrEmpty(OutputTableColGeocodeResponseMapping.Municipality) && OutputTableColGeocodeResponseMapping.Municipality != Resources.EmptyField_Text)
                 {
-                    var item = tableColCol.FirstOrDefault(x => x.Key.ToLower() == OutputTableCoGeocodelResponseMapping.Municipality.ToLower() && OutputTableCoGeocodelResponseMapping.Municipality != Resources.EmptyField_Text);
+                    var item = tableColCol.FirstOrDefault(x => x.Key.ToLower() == OutputTableColGeocodeResponseMapping.Municipality.ToLower() && OutputTableColGeocodeResponseMapping.Municipality != Resources.EmptyField_Text);
                     if (item.Key != null)
                     {
-                        var value = OutputTableCoGeocodelResponseMapping.Municipality + " " + item.Value;
+                        var value = OutputTableColGeocodeResponseMapping.Municipality + " " + item.Value;
                         MapBasicUtility.ExecuteMapBasicCommand(string.Format(metaDataCommand, SelectedOutputTable.Alias, Resources.STR_GEOCODE_METADATA_COLUMNS_OUTPUT_CITY, value));
                     }
                 }
@@ -1413,12 +1413,12 @@ namespace GeocodeAddin.ViewModel
                 {
                     RemoveMetadata(SelectedOutputTable.Alias, Resources.STR_GEOCODE_METADATA_COLUMNS_OUTPUT_CITY);
                 }
-                if (!string.IsNullOrEmpty(OutputTableCoGeocodelResponseMapping.CountrySubdivision) && OutputTableCoGeocodelResponseMapping.CountrySubdivision != Resources.EmptyField_Text)
+                if (!string.IsNullOrEmpty(OutputTableColGeocodeResponseMapping.CountrySubdivision) && OutputTableColGeocodeResponseMapping.CountrySubdivision != Resources.EmptyField_Text)
                 {
-                    var item = tableColCol.FirstOrDefault(x => x.Key.ToLower() == OutputTableCoGeocodelResponseMapping.CountrySubdivision.ToLower() && OutputTableCoGeocodelResponseMapping.CountrySubdivision != Resources.EmptyField_Text);
+                    var item = tableColCol.FirstOrDefault(x => x.Key.ToLower() == OutputTableColGeocodeResponseMapping.CountrySubdivision.ToLower() && OutputTableColGeocodeResponseMapping.CountrySubdivision != Resources.EmptyField_Text);
                     if (item.Key != null)
                     {
-                        var value = OutputTableCoGeocodelResponseMapping.CountrySubdivision + " " + item.Value;
+                        var value = OutputTableColGeocodeResponseMapping.CountrySubdivision + " " + item.Value;
                         MapBasicUtility.ExecuteMapBasicCommand(string.Format(metaDataCommand, SelectedOutputTable.Alias, Resources.STR_GEOCODE_METADATA_COLUMNS_OUTPUT_STATE, value));
                     }
                 }
@@ -1426,12 +1426,12 @@ namespace GeocodeAddin.ViewModel
                 {
                     RemoveMetadata(SelectedOutputTable.Alias, Resources.STR_GEOCODE_METADATA_COLUMNS_OUTPUT_STATE);
                 }
-                if (!string.IsNullOrEmpty(OutputTableCoGeocodelResponseMapping.PostalCode) && OutputTableCoGeocodelResponseMapping.PostalCode != Resources.EmptyField_Text)
+                if (!string.IsNullOrEmpty(OutputTableColGeocodeResponseMapping.PostalCode) && OutputTableColGeocodeResponseMapping.PostalCode != Resources.EmptyField_Text)
                 {
-                    var item = tableColCol.FirstOrDefault(x => x.Key.ToLower() == OutputTableCoGeocodelResponseMapping.PostalCode.ToLower());
+                    var item = tableColCol.FirstOrDefault(x => x.Key.ToLower() == OutputTableColGeocodeResponseMapping.PostalCode.ToLower());
                     if (item.Key != null)
                     {
-                        var value = OutputTableCoGeocodelResponseMapping.PostalCode + " " + item.Value;
+                        var value = OutputTableColGeocodeResponseMapping.PostalCode + " " + item.Value;
                         MapBasicUtility.ExecuteMapBasicCommand(string.Format(metaDataCommand, SelectedOutputTable.Alias, Resources.STR_GEOCODE_METADATA_COLUMNS_OUTPUT_ZIP, value));
                     }
                 }
@@ -1440,12 +1440,12 @@ namespace GeocodeAddin.ViewModel
                     RemoveMetadata(SelectedOutputTable.Alias, Resources.STR_GEOCODE_METADATA_COLUMNS_OUTPUT_ZIP);
                 }
 
-                if (!string.IsNullOrEmpty(OutputTableCoGeocodelResponseMapping.Country) && OutputTableCoGeocodelResponseMapping.Country != Resources.EmptyField_Text)
+                if (!string.IsNullOrEmpty(OutputTableColGeocodeResponseMapping.Country) && OutputTableColGeocodeResponseMapping.Country != Resources.EmptyField_Text)
                 {
-                    var item = tableColCol.FirstOrDefault(x => x.Key.ToLower() == OutputTableCoGeocodelResponseMapping.Country.ToLower());
+                    var item = tableColCol.FirstOrDefault(x => x.Key.ToLower() == OutputTableColGeocodeResponseMapping.Country.ToLower());
                     if (item.Key != null)
                     {
-                        var value = OutputTableCoGeocodelResponseMapping.Country + " " + item.Value;
+                        var value = OutputTableColGeocodeResponseMapping.Country + " " + item.Value;
                         MapBasicUtility.ExecuteMapBasicCommand(string.Format(metaDataCommand, SelectedOutputTable.Alias, Resources.STR_GEOCODE_METADATA_COLUMNS_OUTPUT_COUNTRY, value));
                     }
                 }
@@ -1454,12 +1454,12 @@ namespace GeocodeAddin.ViewModel
                     RemoveMetadata(SelectedOutputTable.Alias, Resources.STR_GEOCODE_METADATA_COLUMNS_OUTPUT_COUNTRY);
                 }
 
-                if (!string.IsNullOrEmpty(OutputTableCoGeocodelResponseMapping.ResultCode) && OutputTableCoGeocodelResponseMapping.ResultCode != Resources.EmptyField_Text)
+                if (!string.IsNullOrEmpty(OutputTableColGeocodeResponseMapping.ResultCode) && OutputTableColGeocodeResponseMapping.ResultCode != Resources.EmptyField_Text)
                 {
-                    var item = tableColCol.FirstOrDefault(x => x.Key.ToLower() == OutputTableCoGeocodelResponseMapping.ResultCode.ToLower());
+                    var item = tableColCol.FirstOrDefault(x => x.Key.ToLower() == OutputTableColGeocodeResponseMapping.ResultCode.ToLower());
                     if (item.Key != null)
                     {
-                        var value = OutputTableCoGeocodelResponseMapping.ResultCode + " " + item.Value;
+                        var value = OutputTableColGeocodeResponseMapping.ResultCode + " " + item.Value;
                         MapBasicUtility.ExecuteMapBasicCommand(string.Format(metaDataCommand, SelectedOutputTable.Alias, Resources.STR_GEOCODE_METADATA_COLUMNS_OUTPUT_RESULTCODE, value));
                     }
                 }
@@ -1467,12 +1467,12 @@ namespace GeocodeAddin.ViewModel
                 {
                     RemoveMetadata(SelectedOutputTable.Alias, Resources.STR_GEOCODE_METADATA_COLUMNS_OUTPUT_RESULTCODE);
                 }
-                if (!string.IsNullOrEmpty(OutputTableCoGeocodelResponseMapping.Latitude) && OutputTableCoGeocodelResponseMapping.Latitude != Resources.EmptyField_Text)
+                if (!string.IsNullOrEmpty(OutputTableColGeocodeResponseMapping.Latitude) && OutputTableColGeocodeResponseMapping.Latitude != Resources.EmptyField_Text)
                 {
-                    var item = tableColCol.FirstOrDefault(x => x.Key.ToLower() == OutputTableCoGeocodelResponseMapping.Latitude.ToLower());
+                    var item = tableColCol.FirstOrDefault(x => x.Key.ToLower() == OutputTableColGeocodeResponseMapping.Latitude.ToLower());
                     if (item.Key != null)
                     {
-                        var value = OutputTableCoGeocodelResponseMapping.Latitude + " " + item.Value;
+                        var value = OutputTableColGeocodeResponseMapping.Latitude + " " + item.Value;
                         MapBasicUtility.ExecuteMapBasicCommand(string.Format(metaDataCommand, SelectedOutputTable.Alias, Resources.STR_GEOCODE_METADATA_COLUMNS_OUTPUT_LATITUDE, value));
                     }
                 }
@@ -1481,12 +1481,12 @@ namespace GeocodeAddin.ViewModel
                     RemoveMetadata(SelectedOutputTable.Alias, Resources.STR_GEOCODE_METADATA_COLUMNS_OUTPUT_LATITUDE);
 
                 }
-                if (!string.IsNullOrEmpty(OutputTableCoGeocodelResponseMapping.Longitude) && OutputTableCoGeocodelResponseMapping.Longitude != Resources.EmptyField_Text)
+                if (!string.IsNullOrEmpty(OutputTableColGeocodeResponseMapping.Longitude) && OutputTableColGeocodeResponseMapping.Longitude != Resources.EmptyField_Text)
                 {
-                    var item = tableColCol.FirstOrDefault(x => x.Key.ToLower() == OutputTableCoGeocodelResponseMapping.Longitude.ToLower());
+                    var item = tableColCol.FirstOrDefault(x => x.Key.ToLower() == OutputTableColGeocodeResponseMapping.Longitude.ToLower());
                     if (item.Key != null)
                     {
-                        var value = OutputTableCoGeocodelResponseMapping.Longitude + " " + item.Value;
+                        var value = OutputTableColGeocodeResponseMapping.Longitude + " " + item.Value;
                         MapBasicUtility.ExecuteMapBasicCommand(string.Format(metaDataCommand, SelectedOutputTable.Alias, Resources.STR_GEOCODE_METADATA_COLUMNS_OUTPUT_LONGITUDE, value));
                     }
                 }
@@ -1734,13 +1734,13 @@ namespace GeocodeAddin.ViewModel
                 LatLongErrorMessage = string.Empty;
                 LatLongFieldCheck = CheckEvaluated.Passed;
 
-                if (OutputTableCoGeocodelResponseMapping == null)
+                if (OutputTableColGeocodeResponseMapping == null)
                 {
                     LatLongErrorMessage = Resources.LAT_LONG_FIELDS_NOT_MAPPED;
                     LatLongFieldCheck = CheckEvaluated.Failed;
                 }
-                else if (IsInputOutputFieldSelectionEmpty(OutputTableCoGeocodelResponseMapping.Latitude) ||
-                        IsInputOutputFieldSelectionEmpty(OutputTableCoGeocodelResponseMapping.Longitude))
+                else if (IsInputOutputFieldSelectionEmpty(OutputTableColGeocodeResponseMapping.Latitude) ||
+                        IsInputOutputFieldSelectionEmpty(OutputTableColGeocodeResponseMapping.Longitude))
                 {
                     LatLongErrorMessage = Resources.LAT_LONG_FIELDS_NOT_MAPPED;
                     LatLongFieldCheck = CheckEvaluated.Failed;
@@ -1748,10 +1748,10 @@ namespace GeocodeAddin.ViewModel
                 else if (
                     !IsColumnFloatOrDecimal(
                         SelectedOutputTable.Source.Columns.FirstOrDefault(
-                            x => x.Name == OutputTableCoGeocodelResponseMapping.Latitude))
+                            x => x.Name == OutputTableColGeocodeResponseMapping.Latitude))
                     || !IsColumnFloatOrDecimal(
                         SelectedOutputTable.Source.Columns.FirstOrDefault(
-                            x => x.Name == OutputTableCoGeocodelResponseMapping.Longitude)))
+                            x => x.Name == OutputTableColGeocodeResponseMapping.Longitude)))
                 {
                     LatLongErrorMessage = Resources.LAT_LONG_FIELDS_NOT_FLOAT;
                     LatLongFieldCheck = CheckEvaluated.Failed;
@@ -1837,7 +1837,7 @@ namespace GeocodeAddin.ViewModel
                 OutputFieldsErrorMessage = string.Empty;
                 if (SelectedGeocodeLevel.Id == GeocodeLevelsEnum.Address || SelectedGeocodeLevel.Id == GeocodeLevelsEnum.Best)
                 {
-                    if (IsInputOutputFieldSelectionEmpty(OutputTableCoGeocodelResponseMapping.AddressLine1))
+                    if (IsInputOutputFieldSelectionEmpty(OutputTableColGeocodeResponseMapping.AddressLine1))
                     {
                         if (string.IsNullOrEmpty(OutputFieldsErrorMessage))
                             OutputFieldsErrorMessage = Resources.AddressFieldValidationError;
@@ -1845,7 +1845,7 @@ namespace GeocodeAddin.ViewModel
                             OutputFieldsErrorMessage = OutputFieldsErrorMessage + "\n" + Resources.AddressFieldValidationError;
                         OutputFieldsCheck = CheckEvaluated.Failed;
                     }
-                    if (IsInputOutputFieldSelectionEmpty(OutputTableCoGeocodelResponseMapping.Municipality))
+                    if (IsInputOutputFieldSelectionEmpty(OutputTableColGeocodeResponseMapping.Municipality))
                     {
                         if (string.IsNullOrEmpty(OutputFieldsErrorMessage))
                             OutputFieldsErrorMessage = Resources.CityFieldValidationError;
@@ -1853,7 +1853,7 @@ namespace GeocodeAddin.ViewModel
                             OutputFieldsErrorMessage = OutputFieldsErrorMessage + "\n" + Resources.CityFieldValidationError;
                         OutputFieldsCheck = CheckEvaluated.Failed;
                     }
-                    if (IsInputOutputFieldSelectionEmpty(OutputTableCoGeocodelResponseMapping.CountrySubdivision))
+                    if (IsInputOutputFieldSelectionEmpty(OutputTableColGeocodeResponseMapping.CountrySubdivision))
                     {
                         if (string.IsNullOrEmpty(OutputFieldsErrorMessage))
                             OutputFieldsErrorMessage = Resources.ProvinceValidationError;
@@ -1861,7 +1861,7 @@ namespace GeocodeAddin.ViewModel
                             OutputFieldsErrorMessage = OutputFieldsErrorMessage + "\n" + Resources.ProvinceValidationError;
                         OutputFieldsCheck = CheckEvaluated.Failed;
                     }
-                    if (IsInputOutputFieldSelectionEmpty(OutputTableCoGeocodelResponseMapping.PostalCode))
+                    if (IsInputOutputFieldSelectionEmpty(OutputTableColGeocodeResponseMapping.PostalCode))
                     {
                         if (string.IsNullOrEmpty(OutputFieldsErrorMessage))
                             OutputFieldsErrorMessage = Resources.PostalFieldValidationError;
@@ -1872,7 +1872,7 @@ namespace GeocodeAddin.ViewModel
                 }
                 else if (SelectedGeocodeLevel.Id == GeocodeLevelsEnum.Basic)
                 {
-                    if (IsInputOutputFieldSelectionEmpty(OutputTableCoGeocodelResponseMapping.Municipality))
+                    if (IsInputOutputFieldSelectionEmpty(OutputTableColGeocodeResponseMapping.Municipality))
                     {
                         if (string.IsNullOrEmpty(OutputFieldsErrorMessage))
                             OutputFieldsErrorMessage = Resources.CityFieldValidationError;
@@ -1880,7 +1880,7 @@ namespace GeocodeAddin.ViewModel
                             OutputFieldsErrorMessage = OutputFieldsErrorMessage + "\n" + Resources.CityFieldValidationError;
                         OutputFieldsCheck = CheckEvaluated.Failed;
                     }
-                    if (IsInputOutputFieldSelectionEmpty(OutputTableCoGeocodelResponseMapping.CountrySubdivision))
+                    if (IsInputOutputFieldSelectionEmpty(OutputTableColGeocodeResponseMapping.CountrySubdivision))
                     {
                         if (string.IsNullOrEmpty(OutputFieldsErrorMessage))
                             OutputFieldsErrorMessage = Resources.ProvinceValidationError;
@@ -1888,7 +1888,7 @@ namespace GeocodeAddin.ViewModel
                             OutputFieldsErrorMessage = OutputFieldsErrorMessage + "\n" + Resources.ProvinceValidationError;
                         OutputFieldsCheck = CheckEvaluated.Failed;
                     }
-                    if (IsInputOutputFieldSelectionEmpty(OutputTableCoGeocodelResponseMapping.PostalCode))
+                    if (IsInputOutputFieldSelectionEmpty(OutputTableColGeocodeResponseMapping.PostalCode))
                     {
                         if (string.IsNullOrEmpty(OutputFieldsErrorMessage))
                             OutputFieldsErrorMessage = Resources.PostalFieldValidationError;
@@ -2167,7 +2167,7 @@ namespace GeocodeAddin.ViewModel
             {
                 OutputTableFormat = SelectedOutputTable.Source.DataFormat,
                 InputTableColGeocodeRequestMapping = InputTableColGeocodeRequestMapping,
-                OutputTableCoGeocodelResponseMapping = OutputTableCoGeocodelResponseMapping,
+                OutputTableColGeocodeResponseMapping = OutputTableColGeocodeResponseMapping,
                 UpdateTable = updateTable,
                 GeoCodeMode = (GeocodeModesEnum)SelectedGeocodeMode,
                 RecordsToGeocodeOptions = SelectedRecordToGeoCode.Id,
@@ -2206,8 +2206,8 @@ namespace GeocodeAddin.ViewModel
 
             bool isAddressField1Mapped = !string.IsNullOrEmpty(InputTableColGeocodeRequestMapping.AddressLine1) && InputTableColGeocodeRequestMapping.AddressLine1 != Resources.EmptyField_Text;
             bool isAddressField2Mapped = !string.IsNullOrEmpty(InputTableColGeocodeRequestMapping.AddressLine2) && InputTableColGeocodeRequestMapping.AddressLine2 != Resources.EmptyField_Text;
-            bool isResponseAddressField1Mapped = !string.IsNullOrEmpty(OutputTableCoGeocodelResponseMapping.AddressLine1) && OutputTableCoGeocodelResponseMapping.AddressLine1 != Resources.EmptyField_Text;
-            bool isResponseAddressField2Mapped = !string.IsNullOrEmpty(OutputTableCoGeocodelResponseMapping.AddressLine2) && OutputTableCoGeocodelResponseMapping.AddressLine2 != Resources.EmptyField_Text;
+            bool isResponseAddressField1Mapped = !string.IsNullOrEmpty(OutputTableColGeocodeResponseMapping.AddressLine1) && OutputTableColGeocodeResponseMapping.AddressLine1 != Resources.EmptyField_Text;
+            bool isResponseAddressField2Mapped = !string.IsNullOrEmpty(OutputTableColGeocodeResponseMapping.AddressLine2) && OutputTableColGeocodeResponseMapping.AddressLine2 != Resources.EmptyField_Text;
 
             // ConcatenateAddress needs single-line style, exactly one input street line, and
             // exactly one output street line. For example, input AddressLine1 = "Addr" with
@@ -2501,7 +2501,7 @@ namespace GeocodeAddin.ViewModel
         /// </summary>
         private void ResetOutputFieldComboBoxes()
         {
-            OutputTableCoGeocodelResponseMapping = new GeocodeResponse();
+            OutputTableColGeocodeResponseMapping = new GeocodeResponse();
 
             if (OutputTableCollection != null && OutputTableCollection.Count > 0)
             {
@@ -2529,7 +2529,7 @@ namespace GeocodeAddin.ViewModel
                                             utility.SelectColumnsUsingOutputDefaults(OutputFieldNames) ??
                                            new GeocodeResponse();
 
-                OutputTableCoGeocodelResponseMapping = RemoveMissingColumns(SelectedOutputTable.Source, response);
+                OutputTableColGeocodeResponseMapping = RemoveMissingColumns(SelectedOutputTable.Source, response);
             }
         }
 

@@ -294,7 +294,7 @@ namespace GeocodeAddin.Tests
                 var utility = new GeocodeAddInUtility(session.Host);
                 utility.CreateGeocodeConstraintsMapping(taskParams.InputTableColGeocodeRequestMapping, taskParams.MatchMode, true);
                 utility.SetInputTableColGeocodeRequestMapping(taskParams.InputTableColGeocodeRequestMapping);
-                utility.SetOutputTableCoGeocodelResponseMapping(taskParams.OutputTableCoGeocodelResponseMapping);
+                utility.SetOutputTableColGeocodeResponseMapping(taskParams.OutputTableColGeocodeResponseMapping);
 
                 utility.GeocodeRecords(taskParams, taskParams.OutputTable);
 

@@ -100,7 +100,7 @@ namespace GeocodeAddin.Tests
                 OutputTableCordSys = output.Source.CoordSys,
                 UpdateTable = inputAlias == outputAlias,
                 InputTableColGeocodeRequestMapping = utility.SelectColumnsUsingInputTableMetadata(input.Source) ?? utility.SelectColumnsUsingInputDefaults(new FieldsCollection(input)),
-                OutputTableCoGeocodelResponseMapping = utility.SelectColumnsUsingOutputTableMetadata(output.Source) ?? utility.SelectColumnsUsingOutputDefaults(new FieldsCollection(output)),
+                OutputTableColGeocodeResponseMapping = utility.SelectColumnsUsingOutputTableMetadata(output.Source) ?? utility.SelectColumnsUsingOutputDefaults(new FieldsCollection(output)),
                 GeoCodeMode = GeocodeModesEnum.AutomaticAcceptFirst,
                 GeocodeLevel = GeocodeLevelsEnum.Address,
                 IsMultiCountry = true,
