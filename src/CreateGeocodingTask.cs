@@ -23,7 +23,7 @@ namespace GeocodeAddin
     {
         #region Fields
 
-        private static CoordSys _defautlCSys;
+        private static CoordSys _defaultCSys;
         private readonly MapInfo.Types.IMapInfoPro _pro;
         private readonly Action<GeocodingTaskParams> _taskStarted;
         private readonly Action<GeocodingTaskParams> _taskCompleted;
@@ -42,11 +42,11 @@ namespace GeocodeAddin
 
         #region Constructor
 
-        public static CoordSys DefautlCSys
+        public static CoordSys DefaultCSys
         {
             // Created lazily on first use and cached for the whole process; every task shares the
             // one instance.
-            get { return _defautlCSys ?? (_defautlCSys = MapInfo.Engine.Session.Current.CoordSysFactory.CreateCoordSys(Constants.DefaultSrs)); }
+            get { return _defaultCSys ?? (_defaultCSys = MapInfo.Engine.Session.Current.CoordSysFactory.CreateCoordSys(Constants.DefaultSrs)); }
         }
 
         /// <summary>
@@ -179,7 +179,7 @@ namespace GeocodeAddin
                     inputTable = MapInfo.Engine.Session.Current.Catalog.OpenTable(_geocodingTaskParams.InputTablePath);
 
                 var geocodeMgr = new GeocodeAddInUtility(_pro);
-                // Takes care settting the Mapping with the right property for AddressLine1 with IsAddressOneLineFromMultiple 
+                // Takes care of setting the mapping with the right property for AddressLine1 with IsAddressOneLineFromMultiple 
                 geocodeMgr.CreateGeocodeConstraintsMapping(_geocodingTaskParams.InputTableColGeocodeRequestMapping, _geocodingTaskParams.MatchMode, _geocodingTaskParams.OutputDataCase == Cases.Mixed);
                 // For a single-line address only the first column is used as input, so the other
                 // address parts are blanked before the mapping is applied to the manager.
@@ -200,7 +200,7 @@ namespace GeocodeAddin
                 if (inputTable == null || IsCancelationRequested())
                     return;
 
-                var geoCodeTable = geocodeMgr.ReadTable(inputTable);
+                var featureCollection = geocodeMgr.ReadTable(inputTable);
                 // When UpdateTable is set, input and output are the same table object, so it is
                 // closed twice in the finally block.
                 outputTable = _geocodingTaskParams.UpdateTable ? inputTable : MapInfo.Engine.Session.Current.Catalog.OpenTable(_geocodingTaskParams.OutputTable.FullPath, null, new MapInfo.Data.TableSessionInfo { UseTransaction = true });
@@ -213,7 +213,7 @@ namespace GeocodeAddin
                 {
                     outputTableAccessToken = new MapInfo.Data.TableAccessToken(outputTable, MapInfo.Data.TableAccessMode.Import);
                 }
-                var geocodedRecords = geocodeMgr.BatchGeocode(_geocodingTaskParams, outputTable, geoCodeTable, ProgressCallBack);
+                var geocodedRecords = geocodeMgr.BatchGeocode(_geocodingTaskParams, outputTable, featureCollection, ProgressCallBack);
                 // The cancel check comes after BatchGeocode, so a cancelled run skips the result
                 // message and the Completed status.
                 if (IsCancelationRequested())

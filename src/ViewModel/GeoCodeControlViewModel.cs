@@ -963,14 +963,14 @@ namespace GeocodeAddin.ViewModel
 
         private void RevertOutputCommand_Executed(object param)
         {
-            string ouputTablePath = (param as ITable)?.FullPath;
-            if ((string.IsNullOrWhiteSpace(ouputTablePath) == false) && File.Exists(ouputTablePath))
+            string outputTablePath = (param as ITable)?.FullPath;
+            if ((string.IsNullOrWhiteSpace(outputTablePath) == false) && File.Exists(outputTablePath))
             {
                 // Catalog lookups and MapBasic calls go through the UI dispatcher, and this call
                 // blocks until the rollback finishes.
                 MapInfoProAddInBase.Ui.Dispatcher.Invoke(() =>
                 {
-                    ITable table = _pro.Catalog.Tables.GetByPath(ouputTablePath);
+                    ITable table = _pro.Catalog.Tables.GetByPath(outputTablePath);
                     RevertTable(table);
                 });
             }
@@ -998,12 +998,12 @@ namespace GeocodeAddin.ViewModel
         /// </summary>
         private void CommitOutputCommand_Executed(object param)
         {
-            string ouputTablePath = param.ToString();
-            if ((string.IsNullOrWhiteSpace(ouputTablePath) == false) && File.Exists(ouputTablePath))
+            string outputTablePath = param.ToString();
+            if ((string.IsNullOrWhiteSpace(outputTablePath) == false) && File.Exists(outputTablePath))
             {
                 MapInfoProAddInBase.Ui.Dispatcher.Invoke(() =>
                 {
-                    ITable table = _pro.Catalog.Tables.GetByPath(ouputTablePath);
+                    ITable table = _pro.Catalog.Tables.GetByPath(outputTablePath);
                     CommitTable(table);
                 });
             }
@@ -1044,8 +1044,8 @@ namespace GeocodeAddin.ViewModel
             {
                 MapInfoProAddInBase.Ui.Dispatcher.Invoke(() =>
                  {
-                     var ouputTable = _pro.Catalog.Tables.GetByPath(outputTablePath);
-                     canExecute = ouputTable != null && ouputTable.PendingEdits();
+                     var outputTable = _pro.Catalog.Tables.GetByPath(outputTablePath);
+                     canExecute = outputTable != null && outputTable.PendingEdits();
                  });
             }
 
@@ -1117,9 +1117,9 @@ namespace GeocodeAddin.ViewModel
         /// </summary>
         private void RefreshCredits()
         {
-            bool isFallBackType;
-            GetGeoCodeAddInUtilityInstance().GetGeocodeUnitCost(out isFallBackType);
-            IsServiceLiApi = isFallBackType;
+            bool isSelectedServiceLiApi;
+            GetGeoCodeAddInUtilityInstance().GetGeocodeUnitCost(out isSelectedServiceLiApi);
+            IsServiceLiApi = isSelectedServiceLiApi;
             if (IsServiceLiApi)
             {
                 BackgroundTaskList.Add(Task.Run(() =>
@@ -1539,22 +1539,22 @@ namespace GeocodeAddin.ViewModel
                     // Writing back into the input table depends on the output entry's display
                     // name, not on its path.
                     bool updateTable = SelectedOutputTable.DisplayName == GeocodeAddin.Properties.Resources.SAME_AS_INPUT;
-                    GeocodingTaskParams params1 =
+                    GeocodingTaskParams geocodingTaskParams =
                         CreateGeocodingTaskInput(inputTablePath, inputTableAlias, updateTable);
                     // Multi-country is recognised by its display name. In that case the country
                     // code is null and the country is taken from the mapped input column, which
                     // CheckCountry requires.
                     if (SelectedCountry.CountryName != Resources.MultiCountry)
                     {
-                        params1.IsMultiCountry = false;
-                        params1.CountryCode = SelectedCountry.ThreeLetterIsoRegionName;
+                        geocodingTaskParams.IsMultiCountry = false;
+                        geocodingTaskParams.CountryCode = SelectedCountry.ThreeLetterIsoRegionName;
                     }
                     else
                     {
-                        params1.IsMultiCountry = true;
-                        params1.CountryCode = null;
+                        geocodingTaskParams.IsMultiCountry = true;
+                        geocodingTaskParams.CountryCode = null;
                     }
-                    _geoCodingTask = new CreateGeocodingTask(params1, TaskStartedCallback,
+                    _geoCodingTask = new CreateGeocodingTask(geocodingTaskParams, TaskStartedCallback,
                         TaskCompletedCallback, MapInfoProAddInBase.LogEvent);
                     // ProcessCommand can execute only while IsGeocodingInProgress is false.
                     // Setting it here blocks a second run until TaskCompletedCallback clears it.
@@ -1573,7 +1573,7 @@ namespace GeocodeAddin.ViewModel
         /// The task calls this when it starts. Table access goes through the UI dispatcher and
         /// blocks until done. The input is locked for reading and the output for writing, each
         /// under its task GUID. The matching "inuse Off" calls in TaskCompletedCallback and
-        /// ProcesseOutputTable must use the same GUIDs.
+        /// ProcessOutputTable must use the same GUIDs.
         /// </summary>
         private void TaskStartedCallback(GeocodingTaskParams geocodingTaskParams)
         {
@@ -1630,7 +1630,7 @@ namespace GeocodeAddin.ViewModel
         }
 
         /// <summary>
-        /// Checks for the Ouput table checks
+        /// Checks the output table
         /// </summary>
         /// <returns></returns>
 
@@ -2139,7 +2139,7 @@ namespace GeocodeAddin.ViewModel
             return tablePath;
         }
         /// <summary>
-        /// Create Geocoding Task to kick off the background task to geocode the particular tabel
+        /// Create Geocoding Task to kick off the background task to geocode the particular table
         /// </summary>
         /// <param name="inputTablePath"></param>
         /// <param name="inputTableAlias"></param>
@@ -2213,9 +2213,9 @@ namespace GeocodeAddin.ViewModel
             // exactly one output street line. For example, input AddressLine1 = "Addr" with
             // AddressLine2 unmapped, and output AddressLine1 mapped with AddressLine2 unmapped,
             // gives true. Mapping output AddressLine2 turns it off.
-            bool isSingleInptLineMapped = (isAddressField1Mapped && !isAddressField2Mapped);
+            bool isSingleInputLineMapped = (isAddressField1Mapped && !isAddressField2Mapped);
             bool isOutputResponseMapped = (isResponseAddressField1Mapped && !isResponseAddressField2Mapped);
-            geocodingTaskParams.ConcatenateAddress = (isSingleInptLineMapped && isOutputResponseMapped) && (SelectedAddressStyle.Id == AddressStyleOptions.Singleline);
+            geocodingTaskParams.ConcatenateAddress = (isSingleInputLineMapped && isOutputResponseMapped) && (SelectedAddressStyle.Id == AddressStyleOptions.Singleline);
             return geocodingTaskParams;
         }
 
@@ -2272,7 +2272,7 @@ namespace GeocodeAddin.ViewModel
                         }
                     }
 
-                    ProcesseOutputTable(geocodingTaskParams);
+                    ProcessOutputTable(geocodingTaskParams);
 
                     ResultText = geocodingTaskParams.ResultMessage;
                 }
@@ -2293,7 +2293,7 @@ namespace GeocodeAddin.ViewModel
         /// In every other case the transaction files are dropped, so a failed or empty run leaves
         /// the output unchanged.
         /// </summary>
-        private void ProcesseOutputTable(GeocodingTaskParams geocodingTaskParams)
+        private void ProcessOutputTable(GeocodingTaskParams geocodingTaskParams)
         {
             var outputTable = _pro.Catalog.Tables.GetByPath(geocodingTaskParams.OutputTable.FullPath);
             if (outputTable != null)
@@ -2344,7 +2344,7 @@ namespace GeocodeAddin.ViewModel
         public void BrowseTable(object commandParameter)
         {
             var isOutputTable = (commandParameter is string commandString) ? commandString == "Btn_OutputTable" : false;
-            System.Windows.Forms.OpenFileDialog activeWin32Window = new System.Windows.Forms.OpenFileDialog
+            System.Windows.Forms.OpenFileDialog openFileDialog = new System.Windows.Forms.OpenFileDialog
             {
                 InitialDirectory = _initialDirectory,
                 Title = Resources.OutputTable_Dialog_Title_Text,
@@ -2356,9 +2356,9 @@ namespace GeocodeAddin.ViewModel
             };
 
 
-            if (activeWin32Window.ShowDialog(_proWindow) == System.Windows.Forms.DialogResult.OK)
+            if (openFileDialog.ShowDialog(_proWindow) == System.Windows.Forms.DialogResult.OK)
             {
-                var fileName = activeWin32Window.FileName;
+                var fileName = openFileDialog.FileName;
                 FileInfo fileInfo = new System.IO.FileInfo(fileName);
                 if(fileInfo.Directory != null)
                 {
@@ -2378,7 +2378,7 @@ namespace GeocodeAddin.ViewModel
                         var outputTable = OutputTableCollection.FirstOrDefault(x => x.FullPath == fileName);
                         if (outputTable != null)
                         {
-                            activeWin32Window.Dispose();
+                            openFileDialog.Dispose();
                             return;
                         }
                         MapBasicUtility.ExecuteMapBasicCommand($"open table \"{fileName}\"");
@@ -2387,7 +2387,7 @@ namespace GeocodeAddin.ViewModel
                     if (!MiTableListManager.Instance.IsTableSupportedForOutputTable(fileName, out var warning))
                     {
                         System.Windows.MessageBox.Show(warning, GeocodeAddin.Properties.Resources.Title, MessageBoxButton.OK, MessageBoxImage.Information);
-                        activeWin32Window.Dispose();
+                        openFileDialog.Dispose();
                         return;
                     }
                     var table = OutputTableCollection?.FirstOrDefault(x => x.FullPath == fileName);
@@ -2408,7 +2408,7 @@ namespace GeocodeAddin.ViewModel
                         var inputTable = InputTableCollection.FirstOrDefault(x => x.FullPath == fileName);
                         if (inputTable != null)
                         {
-                            activeWin32Window.Dispose();
+                            openFileDialog.Dispose();
                             return;
                         }
                         MapBasicUtility.ExecuteMapBasicCommand($"open table \"{fileName}\"");
@@ -2417,7 +2417,7 @@ namespace GeocodeAddin.ViewModel
                     if (!MiTableListManager.Instance.IsTableSupportedForInputTable(fileName, out var warning))
                     {
                         System.Windows.MessageBox.Show(warning, GeocodeAddin.Properties.Resources.Title, MessageBoxButton.OK, MessageBoxImage.Information);
-                        activeWin32Window.Dispose();
+                        openFileDialog.Dispose();
                         return;
                     }
                     var table = InputTableCollection?.FirstOrDefault(x => x.FullPath == fileName);
@@ -2428,7 +2428,7 @@ namespace GeocodeAddin.ViewModel
                     }
                 }
             }
-            activeWin32Window.Dispose();
+            openFileDialog.Dispose();
 
         }
 
