@@ -41,7 +41,7 @@ namespace GeocodeAddin
         /// that point. It serves both as the WGS 84 reference and, by reference identity, as the
         /// "no output coordinate system given" marker.
         /// </summary>
-        private static readonly CoordSys _defaultCoordSys = Session.Current.CoordSysFactory.CreateCoordSys("EPSG:4326");
+        private static readonly CoordSys _defaultCoordSys = Session.Current.CoordSysFactory.CreateCoordSys(Constants.DefaultSrs);
 
         #region Reading Config File Input Prefix and Output Prefix
         private string InputPrefix = "IN";
@@ -1460,7 +1460,7 @@ namespace GeocodeAddin
                                     string srsName = geocodeResponse.SrsName;
                                     if (string.IsNullOrEmpty(srsName))
                                     {
-                                        srsName = "EPSG:4326";
+                                        srsName = Constants.DefaultSrs;
                                     }
 
                                     StyleFactory sf = new StyleFactory();
@@ -1696,7 +1696,7 @@ namespace GeocodeAddin
                                 string srsName = geocodeResponse.SrsName;
                                 if (string.IsNullOrEmpty(srsName))
                                 {
-                                    srsName = "EPSG:4326";
+                                    srsName = Constants.DefaultSrs;
                                 }
 
                                 StyleFactory sf = new StyleFactory();

@@ -908,7 +908,7 @@ namespace GeocodeAddin.ViewModel
             _revertOutputCommand = new DelegateCommand(RevertOutputCommand_Executed, RevertCommand_CanExecute);
             _commitOutputCommand = new DelegateCommand(CommitOutputCommand_Executed, TaskCommand_CanExecute);
             ShowSymbolDialogCommand = new DelegateCommand(ShowSymbolDialog);
-            HelpCommand = new DelegateCommand((o) => { _pro.OpenHelp(10007); });
+            HelpCommand = new DelegateCommand((o) => { _pro.OpenHelp(Constants.GeocodeHelpId); });
             #endregion
 
             // Mode and level are set before the server lookup, so they have values even when no
