@@ -121,8 +121,7 @@ namespace GeocodeAddin
                 string colToFind;
                 if (exactMatch && !string.IsNullOrEmpty(prefix))
                 {
-                    colToFind = prefix;
-                    colToFind = colToFind + possibleColName;
+                    colToFind = prefix + possibleColName;
                 }
                 else
                 {
@@ -824,8 +823,6 @@ namespace GeocodeAddin
             isSelectedServiceLiApi = false;
             double result = 0.0;
 
-            var availableServers = ServerListProvider.GetServers();
-
             string preferredGeocodeServer;
             string preferredGeocodeService;
             string accountId;
@@ -874,7 +871,6 @@ namespace GeocodeAddin
 
                 if (ServerListProvider.IsServiceLiApi(preferredGeocodeService))
                 {
-                    GetGeocodingServer(level);
                     if (level == GeocodeLevelsEnum.Basic)
                     {
                         preferredGeocodeServer = liApibasicUrl;
@@ -1060,7 +1056,7 @@ namespace GeocodeAddin
                 bool finalBatch = false;
                 // Number of batches, rounded up. For example, 250 records in batches of 100 give 3
                 // batches of 100, 100 and 50.
-                var iterationCount = (int)Math.Ceiling(((double)featureCollection.Count / (double)batchSize));
+                var iterationCount = (int)Math.Ceiling((double)featureCollection.Count / batchSize);
 
                 // i counts batches from 1 so it can be compared with iterationCount. j is the slot
                 // within the current request array and is reset to -1 at the end of a batch so the

@@ -28,9 +28,7 @@ namespace GeocodeAddin.Model
         public TableInfo(string tableAlias)
         {
             Name = tableAlias;
-            var commandNumber = MapBasicCommands.Tableinfo;
-            var tableInfoParam = TableInfoQuery.TablePath;
-            var command = string.Format(commandNumber, tableAlias, tableInfoParam);
+            var command = string.Format(MapBasicCommands.Tableinfo, tableAlias, TableInfoQuery.TablePath);
             AbsolutePath = MapBasicUtility.EvalMapBasicCommand(command);
             // The table type is queried twice here, once for browsability and once for TableType.
             IsBrowsable = IsBrowsableTableType(tableAlias);
@@ -104,7 +102,6 @@ namespace GeocodeAddin.Model
         {
             var dataFormat = MapInfo.Types.Data.DataFormat.Native;
             var formatString = MapBasicUtility.EvalMapBasicCommand(string.Format(MapBasicCommands.Tableinfo, tableAlias,
-                                                                                 (int)
                                                                                  TableInfoQuery.TableFormatValue));
             int value;
             // Null or non-numeric text keeps the Native format instead of throwing.

@@ -124,8 +124,7 @@ namespace GeocodeAddin.ViewModel
                 System.Windows.Media.Imaging.BitmapImage storeImage = _pro.DrawPointStyleSwatch(new System.Drawing.Size(25, 25), symbol, 96, "PNG");
                 if (storeImage != null)
                 {
-                    KeyValuePair<string, System.Windows.Media.Imaging.BitmapImage> keyValuePair = new KeyValuePair<string, System.Windows.Media.Imaging.BitmapImage>(symbol, storeImage);
-                    SelectedSymbol = keyValuePair;
+                    SelectedSymbol = new KeyValuePair<string, System.Windows.Media.Imaging.BitmapImage>(symbol, storeImage);
                     Settings.Default.DT_SYMBOL = symbol;
                     // The setting is updated in memory first, and the save runs on a worker thread
                     // so the file write does not block the UI.
@@ -984,7 +983,7 @@ namespace GeocodeAddin.ViewModel
         {
             try
             {
-                return int.Parse(MapInfoProAddInBase.Ui.Dispatcher.Invoke(() => _pro.EvalMapBasicCommand($"GetPreference(15, 21)")));
+                return int.Parse(MapInfoProAddInBase.Ui.Dispatcher.Invoke(() => _pro.EvalMapBasicCommand("GetPreference(15, 21)")));
             }
             catch
             {
@@ -1517,11 +1516,10 @@ namespace GeocodeAddin.ViewModel
                     if (!HandlePendingEdits(SelectedInputTable.Source))
                         return;
                     if (SelectedOutputTable.FullPath != SelectedInputTable.FullPath)
-                        if (SelectedOutputTable.FullPath != SelectedInputTable.FullPath)
-                        {
-                            if (!HandlePendingEdits(SelectedOutputTable.Source))
-                                return;
-                        }
+                    {
+                        if (!HandlePendingEdits(SelectedOutputTable.Source))
+                            return;
+                    }
                     if (!DataCheck())
                     {
                         SetError(Resources.DataCheckError);
@@ -1834,7 +1832,6 @@ namespace GeocodeAddin.ViewModel
                 OutputFieldsErrorMessage = string.Empty;
                 OutputFieldsCheck = CheckEvaluated.Passed;
 
-                OutputFieldsErrorMessage = string.Empty;
                 if (SelectedGeocodeLevel.Id == GeocodeLevelsEnum.Address || SelectedGeocodeLevel.Id == GeocodeLevelsEnum.Best)
                 {
                     if (IsInputOutputFieldSelectionEmpty(OutputTableColGeocodeResponseMapping.AddressLine1))
@@ -2084,7 +2081,6 @@ namespace GeocodeAddin.ViewModel
                         {
                             if (SelectedOutputTable.DisplayName != Resources.SAME_AS_INPUT)
                             {
-                                inputTablePath = SelectedInputTable.Source.FullPath;
                                 inputTableAlias = SelectedInputTable.Alias;
                                 inputTablePath = ConvertToMdalSupportTable(SelectedInputTable.Source);
                             }
