@@ -1303,15 +1303,15 @@ namespace GeocodeAddin
             GeocodeModesEnum geocodeMode = geocodingTaskParams.GeoCodeMode;
             bool createPointsBool = geocodingTaskParams.CreatePoints;
 
-            CoordSys outputTableCordSys = _defaultCoordSys;
-            if (geocodingTaskParams.OutputTableCordSys != null)
+            CoordSys outputTableCoordSys = _defaultCoordSys;
+            if (geocodingTaskParams.OutputTableCoordSys != null)
             {
-                outputTableCordSys = Session.Current.CoordSysFactory.CreateFromMapBasicString(geocodingTaskParams.OutputTableCordSys);
+                outputTableCoordSys = Session.Current.CoordSysFactory.CreateFromMapBasicString(geocodingTaskParams.OutputTableCoordSys);
             }
             // The transform goes from the output table's coordinate system (first) to WGS 84
             // (second). CoordSys2ToCoordSys1 therefore turns the service's X/Y into output-table
             // coordinates, and those are what the longitude and latitude columns receive.
-            CoordinateTransform ctCoordSysTran = new CoordinateTransform(outputTableCordSys, _defaultCoordSys);
+            CoordinateTransform ctCoordSysTran = new CoordinateTransform(outputTableCoordSys, _defaultCoordSys);
             _bAcceptFirst = (geocodeMode == GeocodeModesEnum.AutomaticAcceptFirst);
 
             int updatedRecordCount = 0;
@@ -1466,7 +1466,7 @@ namespace GeocodeAddin
                                     // response's own SRS, which is EPSG:4326 when the response has
                                     // none. Otherwise the point uses the already transformed
                                     // coordinates in the output system.
-                                    if (outputTableCordSys == _defaultCoordSys)
+                                    if (outputTableCoordSys == _defaultCoordSys)
                                     {
                                         FeatureGeometry feGeom = new MapInfo.Geometry.Point(Session.Current.CoordSysFactory.CreateCoordSys(srsName), new DPoint(geocodeResponse.X, geocodeResponse.Y));
                                         // Without OverwritePoints, a point and symbol are only set
@@ -1485,7 +1485,7 @@ namespace GeocodeAddin
                                     }
                                     else
                                     {
-                                        FeatureGeometry feGeom = new MapInfo.Geometry.Point(outputTableCordSys, p);
+                                        FeatureGeometry feGeom = new MapInfo.Geometry.Point(outputTableCoordSys, p);
                                         if (geocodingTaskParams.OverwritePoints)
                                         {
                                             currentFN["MI_STYLE"] = sf.FromMBString(Settings.Default.DT_SYMBOL);
@@ -1549,12 +1549,12 @@ namespace GeocodeAddin
         {
             exceptionMessage = string.Empty;
 
-            CoordSys outputTableCordSys = _defaultCoordSys;
-            if (geocodingTaskParams.OutputTableCordSys != null)
+            CoordSys outputTableCoordSys = _defaultCoordSys;
+            if (geocodingTaskParams.OutputTableCoordSys != null)
             {
-                outputTableCordSys = Session.Current.CoordSysFactory.CreateFromMapBasicString(geocodingTaskParams.OutputTableCordSys);
+                outputTableCoordSys = Session.Current.CoordSysFactory.CreateFromMapBasicString(geocodingTaskParams.OutputTableCoordSys);
             }
-            CoordinateTransform ctCoordSysTran = new CoordinateTransform(outputTableCordSys, _defaultCoordSys);
+            CoordinateTransform ctCoordSysTran = new CoordinateTransform(outputTableCoordSys, _defaultCoordSys);
             _bAcceptFirst = (geocodingTaskParams.GeoCodeMode == GeocodeModesEnum.AutomaticAcceptFirst);
 
             int insertedRecordCount = 0;
@@ -1700,7 +1700,7 @@ namespace GeocodeAddin
                                 // The same coordinate-system rule as UpdateRecords applies. New
                                 // rows always receive the point when points are requested, because
                                 // there is no existing geometry to keep.
-                                if(outputTableCordSys == _defaultCoordSys)
+                                if(outputTableCoordSys == _defaultCoordSys)
                                 { 
                                     FeatureGeometry feGeom = new MapInfo.Geometry.Point(Session.Current.CoordSysFactory.CreateCoordSys(srsName), new DPoint(geocodeResponse.X, geocodeResponse.Y));
                                     currentFN["MI_STYLE"] = sf.FromMBString(Settings.Default.DT_SYMBOL);
@@ -1708,7 +1708,7 @@ namespace GeocodeAddin
                                 }
                                 else
                                 {
-                                    FeatureGeometry feGeom = new MapInfo.Geometry.Point(outputTableCordSys, p);
+                                    FeatureGeometry feGeom = new MapInfo.Geometry.Point(outputTableCoordSys, p);
                                     currentFN["MI_STYLE"] = sf.FromMBString(Settings.Default.DT_SYMBOL);
                                     currentFN.Attributes[geoIndex].SetFeatureGeometry(feGeom);
                                 }

@@ -18,9 +18,9 @@ namespace GeocodeAddin.Model
         /// <summary>
         /// MapBasic CoordSys clause of the output table; null means longitude/latitude WGS 84.
         /// </summary>
-        public string OutputTableCordSys { get; set; }
+        public string OutputTableCoordSys { get; set; }
 
-        public string OutputTableCordSysName { get; set; }
+        public string OutputTableCoordSysName { get; set; }
 
         /// <summary>
         /// True when the results are written back into the input table.

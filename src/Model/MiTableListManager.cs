@@ -39,7 +39,7 @@ namespace GeocodeAddin.Model
             }
         }
 
-        public event EventHandler<TableActionEventAgrs> TableAddRemoveEvent;
+        public event EventHandler<TableActionEventArgs> TableAddRemoveEvent;
 
         public event EventHandler<GeoCodeTable> TableSelectionChangedEvent;
 
@@ -153,7 +153,7 @@ namespace GeocodeAddin.Model
             {
                 _tableList.Add(table);
             }
-            TableAddRemoveEvent?.Invoke(this, new TableActionEventAgrs(TableActionType.TableAdded, table));
+            TableAddRemoveEvent?.Invoke(this, new TableActionEventArgs(TableActionType.TableAdded, table));
         }
 
         private void Pro_TableClosed(object sender, TableEventArgs e)
@@ -167,7 +167,7 @@ namespace GeocodeAddin.Model
             {
                 _tableList.Remove(table);
             }
-            TableAddRemoveEvent?.Invoke(this, new TableActionEventAgrs(TableActionType.TableRemoved, table));
+            TableAddRemoveEvent?.Invoke(this, new TableActionEventArgs(TableActionType.TableRemoved, table));
         }
 
         /// <summary>
@@ -187,7 +187,7 @@ namespace GeocodeAddin.Model
                 }
                 _tableList[index] = table;
             }
-            TableAddRemoveEvent?.Invoke(this, new TableActionEventAgrs(TableActionType.TableUpdated, table));
+            TableAddRemoveEvent?.Invoke(this, new TableActionEventArgs(TableActionType.TableUpdated, table));
         }
 
         private void Pro_TableSelectionChanged(object sender, TableEventArgs e)

@@ -108,7 +108,7 @@ namespace GeocodeAddin.Model
             if (handler != null) handler(typeof(TablesCollection), table);
         }
 
-        private void MiTableListManager_TableAddRemoveEvent(object sender, TableActionEventAgrs e)
+        private void MiTableListManager_TableAddRemoveEvent(object sender, TableActionEventArgs e)
         {
             if (e.ActionType == TableActionType.TableAdded)
             {

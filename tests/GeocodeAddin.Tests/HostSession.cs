@@ -97,7 +97,7 @@ namespace GeocodeAddin.Tests
                 InputTableAlias = inputAlias,
                 OutputTable = output.Source,
                 OutputTableFormat = output.Source.DataFormat,
-                OutputTableCordSys = output.Source.CoordSys,
+                OutputTableCoordSys = output.Source.CoordSys,
                 UpdateTable = inputAlias == outputAlias,
                 InputTableColGeocodeRequestMapping = utility.SelectColumnsUsingInputTableMetadata(input.Source) ?? utility.SelectColumnsUsingInputDefaults(new FieldsCollection(input)),
                 OutputTableColGeocodeResponseMapping = utility.SelectColumnsUsingOutputTableMetadata(output.Source) ?? utility.SelectColumnsUsingOutputDefaults(new FieldsCollection(output)),

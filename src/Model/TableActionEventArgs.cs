@@ -5,9 +5,9 @@ namespace GeocodeAddin.Model
     /// <summary>
     /// Tells the table lists which table was added, removed or renamed.
     /// </summary>
-    public class TableActionEventAgrs : EventArgs
+    public class TableActionEventArgs : EventArgs
     {
-        public TableActionEventAgrs(TableActionType actionType, GeoCodeTable table)
+        public TableActionEventArgs(TableActionType actionType, GeoCodeTable table)
         {
             ActionType = actionType;
             Table = table;
